@@ -295,12 +295,11 @@ namespace FenveNor
 			// ----------------------------------------------------------------------------------------------------
 			public void StartThreadFunction()
 			{
-				// Only builds and configures the thread; nothing in this method calls Start, so
-				// ThreadFunction does not run from here and the tray icon is not animated by it.
 				myThread = new Thread(new ThreadStart(this.ThreadFunction));
 				myThread.Name = "NotifyIconAnimation.Thread";
 				myThread.CurrentUICulture = Thread.CurrentThread.CurrentUICulture;
 				myThread.CurrentCulture = Thread.CurrentThread.CurrentCulture;
+				myThread.Start();
 			}
 
 			// ----------------------------------------------------------------------------------------------------
@@ -774,8 +773,7 @@ namespace FenveNor
 			panels.Controls.Add(cel35xPanel);
 			ToolStripMenuItem cel35xMenuItem = new System.Windows.Forms.ToolStripMenuItem("CEL-35X");
 			cel35xMenuItem.Checked = true;
-			// The CEL-35X item is wired to the TUFF handler. Both handlers are currently empty.
-			cel35xMenuItem.Click += new System.EventHandler(this.TuffPumpMenuClick);
+			cel35xMenuItem.Click += new System.EventHandler(this.Cel35xMenuClick);
 			instrumentsMenuItem.DropDownItems.Add(cel35xMenuItem);
 
 			instruments.AddInstrument(new Cel63x());
@@ -1249,6 +1247,10 @@ namespace FenveNor
 		}
 
 		private void Cel24xMenuClick(object sender, EventArgs e)
+		{
+		}
+
+		private void Cel35xMenuClick(object sender, EventArgs e)
 		{
 		}
 

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using FenveNor.Strings;
 using FenveNor.UtilityModel;
 using FenveNor.ResourceModel;
-using PortController.NET;
 using FenveNor.VirtualDriveModel;
 
 namespace FenveNor.InstrumentModel
@@ -348,6 +347,7 @@ namespace FenveNor.InstrumentModel
                                 if (lostRetry >= LOST_RETRY_MAX)
                                 {
                                     lostRetry = 0;
+                                    Close();
                                 }
                                 else
                                 {
@@ -400,6 +400,7 @@ namespace FenveNor.InstrumentModel
                                         MainForm.Instance.ShowAboveSystemTray();
                                         virtualFolder = MainForm.Instance.CreateVirtualFolder();
                                         EDownloadResult result = DownloadInstrument();
+                                        ShowDownloadResult(result);
                                         // A drive is created only for an OK result. Other results
                                         // leave driveLetter unchanged and create no drive.
                                         if (result == EDownloadResult.OK)

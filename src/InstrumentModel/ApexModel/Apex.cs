@@ -119,6 +119,7 @@ namespace FenveNor.InstrumentModel.ApexModel
             if (this.port.Open())
             {
                 string serialNumber = this.ReadSerialNumber();
+                base.lastStartSerialNumber = serialNumber;
                 // The same index is tried as one, two and then three digits, stopping at the first
                 // width that is acknowledged. The loop below does the same for every block.
                 command = "gdata(0)\r";
@@ -190,6 +191,8 @@ namespace FenveNor.InstrumentModel.ApexModel
                     MainForm.Instance.UpdateStatus(null, Strings.SRGeneral.DownloadBlockXOfY(blockIndex, blockCount), null, 0, blockCount, blockIndex, MainForm.EProgressShow.UNCHANGED);
                 }
                 MainForm.Instance.UpdateStatus(null, string.Empty, null, -1, -1, -1, MainForm.EProgressShow.HIDE);
+                base.lastDownloadRunCount = blockCount;
+                base.lastDownloadRecoveredCount = blocks.Count;
                 // Any block that got no reply ends the loop early. The count then falls short, and
                 // nothing is parsed or written.
                 if (blocks.Count != blockCount)
@@ -200,6 +203,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                 // A second serial read after the download is compared with the first. A difference
                 // means the blocks may come from two instruments.
                 string serialNumberAfter = this.ReadSerialNumber();
+                base.lastEndSerialNumber = serialNumberAfter;
                 if (serialNumber != serialNumberAfter)
                 {
                     this.port.Close();
@@ -241,7 +245,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                     }
                     sampleRecord.events.Add(eventRecord);
                 }
-                if (eventRecord.RunNumber != 1)
+                if (sampleRecord.EventCount > 0)
                 {
                     this.sampleRecords.Add(sampleRecord);
                 }

@@ -320,6 +320,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
             {
                 // Read the serial number
                 string startSN = ReadSerialNumber();
+                lastStartSerialNumber = startSN;
 
                 // Check the port actually works
                 CEL350HeaderRecord myHeader = GetInstrumentHeader();
@@ -380,6 +381,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                             byte[] myBlock = null;
 
                             // Try this instrument command a maximum of 10 times.
+                            ok = false;
                             for (int blockNumber = 0; blockNumber < 10; blockNumber++)
                             {
                                 // Explicitly try to send
@@ -529,6 +531,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
 
                 // Read the serial number
                 string endSN = ReadSerialNumber();
+                lastEndSerialNumber = endSN;
 
                 port.Close();
 
@@ -560,6 +563,9 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                     // Write out the run data to the cover drive.
                     this.WriteInfoToDrive();
                 }
+
+                lastDownloadRunCount = myHeader.runsSaved;
+                lastDownloadRecoveredCount = sampleRecords.Count;
 
                 // Was any run data converted successfully?
                 if (sampleRecords.Count == 0)

@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using FenveNor.ControlModel;
+using Xunit;
+
+namespace FenveNor.Tests
+{
+    /// <summary>
+    /// The program started as its Main starts it, on its own thread, with settings, the drive
+    /// links ("C:") and the simulators kept in one folder for the test run.
+    /// </summary>
+    internal sealed class ProgramRun : IDisposable
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "fenvenor-tests-" + Process.GetCurrentProcess().Id);
+        public static readonly string Repository = FindRepository();
+
+        public readonly MainForm Form;
+        private readonly Thread thread;
+        private readonly List<string> statusTexts = new List<string>();
+        private readonly Control status;
+
+        static ProgramRun()
+        {
+            Directory.CreateDirectory(Path.Combine(Root, "work"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+            Environment.CurrentDirectory = Path.Combine(Root, "work");
+            // A bare X server has no window manager to minimise windows and no notification area:
+            // start Debian's openbox and trayer for the run.
+            foreach (string program in new[] { "openbox", "trayer" })
+            {
+                Process desktop = Process.Start(new ProcessStartInfo(program) { UseShellExecute = false, RedirectStandardError = true });
+                AppDomain.CurrentDomain.ProcessExit += (s, e) => desktop.Kill();
+            }
+            Thread.Sleep(1000);
+        }
+
+        public ProgramRun(params string[] args)
+        {
+            FieldInfo instance = typeof(MainForm).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
+            instance.SetValue(null, null);
+            thread = new Thread(() => typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { args }));
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(WaitFor(() => instance.GetValue(null) is MainForm f && f.IsHandleCreated && f.Visible && f.ContextMenuStrip.Items[0].Owner != null, 20000), "the main window did not show");
+            Form = MainForm.Instance;
+            Assert.True(WaitFor(() => OnUi(() => Panels.SelectedPanel != null), 20000), "the main window did not load");
+            status = OnUi(() => Panels.SelectedPanel.Controls[0].Controls["text"]);
+            OnUi(() => status.TextChanged += (s, e) => { lock (statusTexts) statusTexts.Add(status.Text); });
+        }
+
+        public static string SettingsFile(string environment)
+        {
+            return Path.Combine(Root, "config", "FenveNor", "FenveNor", environment, "FenveNor.xml");
+        }
+
+        /// <summary>
+        /// Writes the settings file of an environment: section name, entry name, value, ...
+        /// </summary>
+        public static void WriteSettings(string environment, params string[] entries)
+        {
+            string xml = "<FenveNor><section name=\"thisFile\"><entry name=\"version\">1</entry></section>";
+            for (int i = 0; i < entries.Length; i += 3)
+                xml += "<section name=\"" + entries[i] + "\"><entry name=\"" + entries[i + 1] + "\">" + entries[i + 2] + "</entry></section>";
+            Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile(environment)));
+            File.WriteAllText(SettingsFile(environment), xml + "</FenveNor>");
+        }
+
+        public T OnUi<T>(Func<T> function)
+        {
+            return (T)Form.Invoke(function);
+        }
+
+        public void OnUi(Action action)
+        {
+            Form.Invoke(action);
+        }
+
+        public T Field<T>(string name)
+        {
+            return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Form);
+        }
+
+        public PanelManager Panels { get { return Field<PanelManager>("panels"); } }
+
+        public string Title { get { return OnUi(() => Field<Label>("titleText").Text); } }
+
+        public string Status { get { return OnUi(() => status.Text); } }
+
+        /// <summary>
+        /// Every text the status panel has shown, in order.
+        /// </summary>
+        public string[] StatusTexts { get { lock (statusTexts) return statusTexts.ToArray(); } }
+
+        public void WaitForStatus(string text, int timeout = 20000)
+        {
+            Assert.True(WaitFor(() => StatusTexts.Contains(text), timeout), "no status \"" + text + "\" in: " + string.Join(" | ", StatusTexts));
+        }
+
+        public void ClearStatusTexts()
+        {
+            lock (statusTexts) statusTexts.Clear();
+        }
+
+        /// <summary>
+        /// Clicks an item of the window's context menu as a user does: the menu opens first.
+        /// </summary>
+        public void ClickMenu(string name)
+        {
+            OnUi(() =>
+            {
+                ContextMenuStrip menu = Form.ContextMenuStrip;
+                menu.Show(Form, 10, 10);
+                menu.Items[name].PerformClick();
+                menu.Close();
+            });
+        }
+
+        /// <summary>
+        /// Clicks a menu item that opens a dialog, and returns the dialog once it shows.
+        /// </summary>
+        public T OpenDialog<T>(string menuItem) where T : Form
+        {
+            Form.BeginInvoke(new Action(() =>
+            {
+                Form.ContextMenuStrip.Show(Form, 10, 10);
+                Form.ContextMenuStrip.Items[menuItem].PerformClick();
+            }));
+            T dialog = null;
+            Assert.True(WaitFor(() => (dialog = OnUi(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible))) != null, 10000), menuItem + " opened no dialog");
+            return dialog;
+        }
+
+        /// <summary>
+        /// Waits for a message box, closes it and returns its text.
+        /// </summary>
+        public static string DismissMessageBox()
+        {
+            Form box = null;
+            Assert.True(WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible)) != null, 20000), "no message box");
+            string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+            box.Invoke(new Action(box.Close));
+            return text;
+        }
+
+        public static bool WaitFor(Func<bool> condition, int timeout)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > timeout)
+                    return false;
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Waits for the program to end, after the test closed it.
+        /// </summary>
+        public void WaitForExit()
+        {
+            Assert.True(thread.Join(30000), "the program did not end");
+        }
+
+        public void Dispose()
+        {
+            if (thread.IsAlive)
+            {
+                Form.BeginInvoke(new Action(Form.Close));
+                thread.Join(30000);
+            }
+        }
+
+        private static string FindRepository()
+        {
+            string folder = Path.GetDirectoryName(typeof(ProgramRun).Assembly.Location);
+            while (!Directory.Exists(Path.Combine(folder, "stubs")))
+                folder = Path.GetDirectoryName(folder);
+            return folder;
+        }
+    }
+}
