@@ -34,7 +34,7 @@ namespace FenveNor.Tests
             // start Debian's openbox and trayer for the run.
             foreach (string program in new[] { "openbox", "trayer" })
             {
-                Process desktop = Process.Start(new ProcessStartInfo(program) { UseShellExecute = false, RedirectStandardError = true });
+                Process desktop = Process.Start(new ProcessStartInfo(program) { UseShellExecute = false });
                 AppDomain.CurrentDomain.ProcessExit += (s, e) => desktop.Kill();
             }
             Thread.Sleep(1000);
@@ -100,6 +100,19 @@ namespace FenveNor.Tests
         public void WaitForStatus(string text, int timeout = 20000)
         {
             Assert.True(WaitFor(() => StatusTexts.Contains(text), timeout), "no status \"" + text + "\" in: " + string.Join(" | ", StatusTexts));
+        }
+
+        /// <summary>
+        /// The status panel showed these texts, in this order (others may come between).
+        /// </summary>
+        public void AssertShownInOrder(params string[] texts)
+        {
+            string[] shown = StatusTexts;
+            int next = 0;
+            foreach (string text in shown)
+                if (next < texts.Length && text == texts[next])
+                    next++;
+            Assert.True(next == texts.Length, "\"" + string.Join("\", \"", texts) + "\" not shown in order in: " + string.Join(" | ", shown));
         }
 
         public void ClearStatusTexts()

@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using System.Linq;
+using FenveNor.IniFileModel;
+using FenveNor.OptionsFormModel;
+using FenveNor.Strings;
+using Xunit;
+
+namespace FenveNor.Tests
+{
+    /// <summary>
+    /// The CEL-24X on USB HID, through the HID stand-in and the simulated unit.
+    /// </summary>
+    public class Cel24xTests : IDisposable
+    {
+        private static readonly string Link = Path.Combine(ProgramRun.Root, "cel24x");
+        private static readonly string Drive = Path.Combine(ProgramRun.Root, "work", "C:");
+
+        private const string Unit = "serial = 2400123\nmodel = CEL-246\nbegin run\n"
+            + "\"Start\",\"2024-05-14 09:30:00\"\n\"Interval (s)\",\"60\"\n\"LAeq\",\"54.3\"\n"
+            + "<Profile \"Time\",\"LAeq\">\n\"0\",52.1\n\"1\",53.6&\"2\",55.0\n<End>\nend run\n";
+
+        public Cel24xTests()
+        {
+            Environment.SetEnvironmentVariable("WINSTUB_HID", Link + ":1771:0F14");
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("WINSTUB_HID", null);
+        }
+
+        private static ProgramRun Start(string environment, string search = "true")
+        {
+            ProgramRun.WriteSettings(environment, "cel-24x", "activeInSearch", search, "startup", "openExplorerWindowAfterDownload", "false");
+            return new ProgramRun("/env:" + environment);
+        }
+
+        [Fact]
+        public void UnitIsDownloadedToADriveThatGoesWithTheUnitAndComesBack()
+        {
+            using (Simulator unit = new Simulator("cel24x-sim.py", Link, Unit))
+            using (ProgramRun run = Start("cel24x"))
+            {
+                run.WaitForStatus(SRGeneral.DriveCreated("CEL-246", @"C:\"));
+                run.AssertShownInOrder(SRGeneral.InstrumentDetected("CEL-246"), SRGeneral.DownloadRunXOfY(1, 1), SRGeneral.DownloadComplete(1));
+
+                Assert.Equal(new[] { "2400123_2024-05-14_09-30-00.csv" }, Directory.GetFiles(Drive).Select(Path.GetFileName));
+                Assert.Equal(new[] { "\"Start\",\"2024-05-14 09:30:00\"", "\"Interval (s)\",\"60\"", "\"LAeq\",\"54.3\"", "<Profile \"Time\",\"LAeq\">",
+                    "\"2024-05-14 09:30:00\",52.1", "\"2024-05-14 09:31:00\",53.6", "\"2024-05-14 09:32:00\",55.0", "<End>" },
+                    File.ReadAllLines(Path.Combine(Drive, "2400123_2024-05-14_09-30-00.csv")));
+
+                unit.Stop();
+                Assert.True(ProgramRun.WaitFor(() => !Directory.Exists(Drive), 10000), "the drive stayed");
+                run.ClearStatusTexts();
+                unit.Start();
+                run.WaitForStatus(SRGeneral.DriveCreated("CEL-246", @"C:\"));
+            }
+        }
+
+        [Fact]
+        public void UnitWithoutRunsIsReportedEmpty()
+        {
+            using (new Simulator("cel24x-sim.py", Link, "serial = 2400999\nmodel = CEL-242\n"))
+            using (ProgramRun run = Start("cel24xempty"))
+            {
+                run.WaitForStatus(SRGeneral.InstrumentEmpty("CEL-242"));
+                Assert.False(Directory.Exists(Drive));
+            }
+        }
+
+        [Fact]
+        public void OptionTabSearchTakesEffectAndIsSaved()
+        {
+            using (new Simulator("cel24x-sim.py", Link, Unit))
+            using (ProgramRun run = Start("cel24xoptions", "false"))
+            {
+                OptionsForm options = run.OpenDialog<OptionsForm>("optionsMenuItem");
+                run.OnUi(() =>
+                {
+                    System.Windows.Forms.TabPage cel24x = options.Controls.OfType<System.Windows.Forms.TabControl>().Single().TabPages[2];
+                    ((System.Windows.Forms.CheckBox)cel24x.Controls.Find("activeInSearch", true)[0]).Checked = true;
+                    ((System.Windows.Forms.Button)options.Controls["ok"]).PerformClick();
+                });
+                run.WaitForStatus(SRGeneral.DriveCreated("CEL-246", @"C:\"));
+                Assert.True(IniFile.ReadBool("cel-24x", "activeInSearch", false));
+            }
+        }
+    }
+}

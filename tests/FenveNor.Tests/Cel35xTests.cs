@@ -1,0 +1,111 @@
+using System.IO;
+using System.Linq;
+using FenveNor.IniFileModel;
+using FenveNor.OptionsFormModel;
+using FenveNor.Strings;
+using Xunit;
+
+namespace FenveNor.Tests
+{
+    /// <summary>
+    /// The CEL-35X on a serial port, through the simulated meter.
+    /// </summary>
+    public class Cel35xTests
+    {
+        private static readonly string Link = Path.Combine(ProgramRun.Root, "ttyCel35");
+        private static readonly string Drive = Path.Combine(ProgramRun.Root, "work", "C:");
+
+        private const string Meter = "Serial = 2345678\nVariant = 350\n"
+            + "[run]\nStart = 2024-07-01 10:00:00\nDuration = 00:03:00\nRange Offset = 40.0\nSample Count = 180\nLAeq = 85.2\nLAFmax = 99.1\n135dB = 2\n"
+            + "Profile = 100.0 84.0 80.0 102.0\nProfile = 101.0 86.0 82.0 103.0\nProfile = 99.0 85.0 81.0 101.0\n"
+            + "[run]\nStart = 2024-07-01 14:00:00\nDuration = 00:02:00\nRange Offset = 40.0\nLAeq = 91.7\n"
+            + "Profile = 110.0 90.0 88.0 112.0\nProfile = 111.0 92.0 89.0 113.0\n";
+
+        private static ProgramRun Start(string environment)
+        {
+            ProgramRun.WriteSettings(environment, "cel-35x", "activeInSearch", "true", "cel-35x", "useUsbInterface", "false", "cel-35x", "port", Link,
+                "cel-24x", "activeInSearch", "false", "startup", "openExplorerWindowAfterDownload", "false");
+            return new ProgramRun("/env:" + environment);
+        }
+
+        private static string[] Files()
+        {
+            return Directory.GetFiles(Drive).Select(Path.GetFileName).OrderBy(name => name).ToArray();
+        }
+
+        [Fact]
+        public void MeterIsDownloadedToADriveThatGoesWithTheMeterAndComesBack()
+        {
+            using (Simulator meter = new Simulator("cel35x-sim.py", Link, Meter))
+            using (ProgramRun run = Start("cel35x"))
+            {
+                run.WaitForStatus(SRGeneral.DriveCreated("CEL-35X", @"C:\"));
+                run.AssertShownInOrder(SRGeneral.InstrumentDetected("CEL-35X"), SRGeneral.DownloadBlockXOfY(6, 6), SRGeneral.DownloadComplete(2));
+
+                Assert.Equal(new[] { "2345678_2024-07-01_10-00-00.csv", "2345678_2024-07-01_14-00-00.csv" }, Files());
+                string[] first = File.ReadAllLines(Path.Combine(Drive, "2345678_2024-07-01_10-00-00.csv"));
+                Assert.Contains("<Run>", first);
+                Assert.Contains("\"Duration\",\"00:03:00\"", first);
+                Assert.Contains("\"LAeq\",\"85.2\"", first);
+                Assert.Contains("\"LAFmax\",\"99.1\"", first);
+                Assert.Contains("<Peak Count>", first);
+                Assert.Contains("\"LAeq\",\"91.7\"", File.ReadAllLines(Path.Combine(Drive, "2345678_2024-07-01_14-00-00.csv")));
+
+                File.Move(meter.DataFile, meter.DataFile + ".away");
+                Assert.True(ProgramRun.WaitFor(() => !Directory.Exists(Drive), 10000), "the drive stayed");
+                run.ClearStatusTexts();
+                File.Move(meter.DataFile + ".away", meter.DataFile);
+                run.WaitForStatus(SRGeneral.DriveCreated("CEL-35X", @"C:\"));
+                Assert.Equal(2, Files().Length);
+            }
+        }
+
+        [Fact]
+        public void EmptyMeterIsReportedEmpty()
+        {
+            using (new Simulator("cel35x-sim.py", Link, "Serial = 2345678\n"))
+            using (ProgramRun run = Start("cel35xempty"))
+            {
+                run.WaitForStatus(SRGeneral.InstrumentEmpty("CEL-35X"));
+                Assert.False(Directory.Exists(Drive));
+            }
+        }
+
+        [Fact]
+        public void MeterWithoutPeakCountsStillGivesItsRuns()
+        {
+            using (new Simulator("cel35x-sim.py", Link, "Peak Counts = no\n" + Meter))
+            using (ProgramRun run = Start("cel35xnopeaks"))
+            {
+                run.WaitForStatus(SRGeneral.DriveCreated("CEL-35X", @"C:\"));
+                Assert.Equal(2, Files().Length);
+                Assert.DoesNotContain("<Peak Count>", File.ReadAllLines(Path.Combine(Drive, "2345678_2024-07-01_10-00-00.csv")));
+            }
+        }
+
+        [Fact]
+        public void OptionTabUsbAndSearchTakeEffectAndAreSaved()
+        {
+            // The USB interface is the first system serial port with USB in its name.
+            using (new Simulator("cel35x-sim.py", "/dev/ttyUSB7", Meter))
+            {
+                ProgramRun.WriteSettings("cel35xoptions", "cel-35x", "useUsbInterface", "false", "cel-35x", "port", "/dev/ttyS0",
+                    "cel-24x", "activeInSearch", "false", "startup", "openExplorerWindowAfterDownload", "false");
+                using (ProgramRun run = new ProgramRun("/env:cel35xoptions"))
+                {
+                    OptionsForm options = run.OpenDialog<OptionsForm>("optionsMenuItem");
+                    run.OnUi(() =>
+                    {
+                        System.Windows.Forms.TabPage cel35x = options.Controls.OfType<System.Windows.Forms.TabControl>().Single().TabPages[3];
+                        ((System.Windows.Forms.CheckBox)cel35x.Controls.Find("activeInSearch", true)[0]).Checked = true;
+                        ((System.Windows.Forms.ComboBox)cel35x.Controls.Find("ports", true)[0]).SelectedIndex = 0;
+                        ((System.Windows.Forms.Button)options.Controls["ok"]).PerformClick();
+                    });
+                    run.WaitForStatus(SRGeneral.DriveCreated("CEL-35X", @"C:\"));
+                    Assert.True(IniFile.ReadBool("cel-35x", "activeInSearch", false));
+                    Assert.True(IniFile.ReadBool("cel-35x", "useUsbInterface", false));
+                }
+            }
+        }
+    }
+}
