@@ -841,6 +841,9 @@ namespace FenveNor
 				notifyIconAnimation.KillThreadFunction();
 			}
 
+			// The tray icon goes with the window, also when it was closed from the tray.
+			notifyIcon.Visible = false;
+
 			// The instrument threads stop before VirtualDrive.Shutdown, so no thread can still
 			// request a drive while the drives are being destroyed.
 			instruments.KillThreadFunctions();

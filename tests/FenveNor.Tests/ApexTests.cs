@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using FenveNor.IniFileModel;
-using FenveNor.OptionsFormModel;
 using FenveNor.Strings;
 using Xunit;
 
@@ -87,13 +86,10 @@ namespace FenveNor.Tests
                 ProgramRun.WriteSettings("apexoptions", "cel-24x", "activeInSearch", "false", "startup", "openExplorerWindowAfterDownload", "false");
                 using (ProgramRun run = new ProgramRun("/env:apexoptions"))
                 {
-                    OptionsForm options = run.OpenDialog<OptionsForm>("optionsMenuItem");
-                    run.OnUi(() =>
+                    run.ChangeOptions(0, apex =>
                     {
-                        System.Windows.Forms.TabPage apex = options.Controls.OfType<System.Windows.Forms.TabControl>().Single().TabPages[0];
-                        ((System.Windows.Forms.CheckBox)apex.Controls.Find("activeInSearch", true)[0]).Checked = true;
-                        ((System.Windows.Forms.ComboBox)apex.Controls.Find("ports", true)[0]).SelectedItem = "/dev/ttyUSB7";
-                        ((System.Windows.Forms.Button)options.Controls["ok"]).PerformClick();
+                        ProgramRun.SearchBox(apex).Checked = true;
+                        ProgramRun.PortList(apex).SelectedItem = "/dev/ttyUSB7";
                     });
                     run.WaitForStatus(SRGeneral.DriveCreated("Apex", @"C:\"));
                     Assert.True(IniFile.ReadBool("apex", "activeInSearch", false));

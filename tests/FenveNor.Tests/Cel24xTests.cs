@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using FenveNor.IniFileModel;
-using FenveNor.OptionsFormModel;
 using FenveNor.Strings;
 using Xunit;
 
@@ -75,13 +74,7 @@ namespace FenveNor.Tests
             using (new Simulator("cel24x-sim.py", Link, Unit))
             using (ProgramRun run = Start("cel24xoptions", "false"))
             {
-                OptionsForm options = run.OpenDialog<OptionsForm>("optionsMenuItem");
-                run.OnUi(() =>
-                {
-                    System.Windows.Forms.TabPage cel24x = options.Controls.OfType<System.Windows.Forms.TabControl>().Single().TabPages[2];
-                    ((System.Windows.Forms.CheckBox)cel24x.Controls.Find("activeInSearch", true)[0]).Checked = true;
-                    ((System.Windows.Forms.Button)options.Controls["ok"]).PerformClick();
-                });
+                run.ChangeOptions(2, cel24x => ProgramRun.SearchBox(cel24x).Checked = true);
                 run.WaitForStatus(SRGeneral.DriveCreated("CEL-246", @"C:\"));
                 Assert.True(IniFile.ReadBool("cel-24x", "activeInSearch", false));
             }

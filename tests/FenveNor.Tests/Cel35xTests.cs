@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using FenveNor.IniFileModel;
-using FenveNor.OptionsFormModel;
 using FenveNor.Strings;
 using Xunit;
 
@@ -93,13 +92,10 @@ namespace FenveNor.Tests
                     "cel-24x", "activeInSearch", "false", "startup", "openExplorerWindowAfterDownload", "false");
                 using (ProgramRun run = new ProgramRun("/env:cel35xoptions"))
                 {
-                    OptionsForm options = run.OpenDialog<OptionsForm>("optionsMenuItem");
-                    run.OnUi(() =>
+                    run.ChangeOptions(3, cel35x =>
                     {
-                        System.Windows.Forms.TabPage cel35x = options.Controls.OfType<System.Windows.Forms.TabControl>().Single().TabPages[3];
-                        ((System.Windows.Forms.CheckBox)cel35x.Controls.Find("activeInSearch", true)[0]).Checked = true;
-                        ((System.Windows.Forms.ComboBox)cel35x.Controls.Find("ports", true)[0]).SelectedIndex = 0;
-                        ((System.Windows.Forms.Button)options.Controls["ok"]).PerformClick();
+                        ProgramRun.SearchBox(cel35x).Checked = true;
+                        ProgramRun.PortList(cel35x).SelectedIndex = 0;
                     });
                     run.WaitForStatus(SRGeneral.DriveCreated("CEL-35X", @"C:\"));
                     Assert.True(IniFile.ReadBool("cel-35x", "activeInSearch", false));

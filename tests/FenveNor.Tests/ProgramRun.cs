@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using FenveNor.ControlModel;
+using FenveNor.OptionsFormModel;
 using Xunit;
 
 namespace FenveNor.Tests
@@ -159,6 +160,29 @@ namespace FenveNor.Tests
             string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
             box.Invoke(new Action(box.Close));
             return text;
+        }
+
+        /// <summary>
+        /// Opens Options..., changes the page of one instrument and presses OK.
+        /// </summary>
+        public void ChangeOptions(int page, Action<TabPage> change)
+        {
+            OptionsForm options = OpenDialog<OptionsForm>("optionsMenuItem");
+            OnUi(() =>
+            {
+                change(options.Controls.OfType<TabControl>().Single().TabPages[page]);
+                ((Button)options.Controls["ok"]).PerformClick();
+            });
+        }
+
+        public static CheckBox SearchBox(TabPage page)
+        {
+            return (CheckBox)page.Controls.Find("activeInSearch", true)[0];
+        }
+
+        public static ComboBox PortList(TabPage page)
+        {
+            return (ComboBox)page.Controls.Find("ports", true)[0];
         }
 
         public static bool WaitFor(Func<bool> condition, int timeout)

@@ -135,6 +135,11 @@ namespace FenveNor.Tests
                     run.Form.ContextMenuStrip.Close();
                     return states;
                 }));
+
+                // Exit from the tray: the tray icon goes with the window.
+                run.ClickMenu("exitMenuItem");
+                run.WaitForExit();
+                Assert.False(run.Field<NotifyIcon>("notifyIcon").Visible);
             }
         }
 
@@ -174,16 +179,19 @@ namespace FenveNor.Tests
                 TabControl tabs = run.OnUi(() => options.Controls.OfType<TabControl>().Single());
                 Assert.Equal(new[] { "Apex", "TUFF", "CEL-24X", "CEL-35X", "CEL-63X" }, run.OnUi(() => tabs.TabPages.Cast<TabPage>().Select(page => page.Text).ToArray()));
                 Assert.Equal("1111111111", run.OnUi(() => string.Concat(tabs.TabPages.Cast<TabPage>().Select(page => (page.Controls[0] is InstrumentOptionTab ? "1" : "0") + page.Controls.Find("activeInSearch", true).Length))));
-                Assert.Equal(new[] { "USB", "USB" }, run.OnUi(() => new[] { 0, 3 }.Select(i => (string)((ComboBox)tabs.TabPages[i].Controls.Find("ports", true)[0]).Items[0]).ToArray()));
+                Assert.Equal(new[] { "USB", "USB" }, run.OnUi(() => new[] { 0, 3 }.Select(i => (string)ProgramRun.PortList(tabs.TabPages[i]).Items[0]).ToArray()));
 
-                run.OnUi(() => ((CheckBox)tabs.TabPages[1].Controls.Find("activeInSearch", true)[0]).Checked = true);
-                run.OnUi(() => ((Button)options.Controls["ok"]).PerformClick());
+                run.OnUi(() =>
+                {
+                    ProgramRun.SearchBox(tabs.TabPages[1]).Checked = true;
+                    ((Button)options.Controls["ok"]).PerformClick();
+                });
                 Assert.True(ProgramRun.WaitFor(() => IniFile.ReadBool("tuff", "activeInSearch", false), 5000));
 
                 options = run.OpenDialog<OptionsForm>("optionsMenuItem");
                 tabs = run.OnUi(() => options.Controls.OfType<TabControl>().Single());
-                Assert.True(run.OnUi(() => ((CheckBox)tabs.TabPages[1].Controls.Find("activeInSearch", true)[0]).Checked));
-                run.OnUi(() => ((CheckBox)tabs.TabPages[1].Controls.Find("activeInSearch", true)[0]).Checked = false);
+                Assert.True(run.OnUi(() => ProgramRun.SearchBox(tabs.TabPages[1]).Checked));
+                run.OnUi(() => ProgramRun.SearchBox(tabs.TabPages[1]).Checked = false);
                 run.OnUi(() => ((Button)options.Controls["cancel"]).PerformClick());
                 Assert.True(ProgramRun.WaitFor(() => !options.Visible, 5000));
                 Assert.True(IniFile.ReadBool("tuff", "activeInSearch", false));
