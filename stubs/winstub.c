@@ -41,14 +41,11 @@
 /* ---- UxTheme ---------------------------------------------------------------------------- */
 
 void *OpenThemeData(void *window, const char *classList) { return NULL; }
-void CloseThemeData(void *theme) { }
-void DrawThemeBackground(void *theme, void *dc, int part, int state, void *rect, void *clip) { }
 
 /* ---- user32 ----------------------------------------------------------------------------- */
 
 int SetForegroundWindow(void *window) { return 1; }
 int PostMessage(void *window, int message, void *wParam, void *lParam) { return 1; }
-void *RegisterDeviceNotification(void *recipient, void *filter, int flags) { return (void *)1; }
 
 /* Registered messages take numbers from 0xC000 to 0xFFFF, the same number for the same name. */
 int RegisterWindowMessage(const char *name)
