@@ -12,7 +12,6 @@ namespace FenveNor.Tests
     public class ApexTests
     {
         private static readonly string Link = Path.Combine(ProgramRun.Root, "ttyApex");
-        private static readonly string Drive = Path.Combine(ProgramRun.Root, "work", "C:");
 
         private const string Pump = "serial = 7654321\nmodel = 511\n"
             + "N 1 01/06/24 09:00:00 01:00:00 01:00:00 2.00 20.0 E0\n"
@@ -35,23 +34,21 @@ namespace FenveNor.Tests
                 run.WaitForStatus(SRGeneral.DriveCreated("Apex", @"C:\"));
                 run.AssertShownInOrder(SRGeneral.InstrumentDetected("Apex"), SRGeneral.DownloadBlockXOfY(3, 3), SRGeneral.DownloadComplete(3));
 
-                Assert.Equal(new[] { "7654321_2024-06-01_09-00-00.csv", "7654321_2024-06-02_08-00-00.csv" }, Directory.GetFiles(Drive).Select(Path.GetFileName).OrderBy(name => name));
-                string[] first = File.ReadAllLines(Path.Combine(Drive, "7654321_2024-06-01_09-00-00.csv"));
+                Assert.Equal(new[] { "7654321_2024-06-01_09-00-00.csv", "7654321_2024-06-02_08-00-00.csv" }, ProgramRun.DriveFiles());
+                string[] first = File.ReadAllLines(Path.Combine(ProgramRun.Drive, "7654321_2024-06-01_09-00-00.csv"));
                 Assert.Equal(new[] { "<ApexData>", "\"Version\",\"109-04\"", "<SampleData>", "\"Type\",\"Normal\"", "\"StartTime\",\"2024-06-01 09:00:00\"",
                     "\"EndTime\",\"2024-06-01 11:00:00\"", "\"Duration\",\"01:30:00\"", "\"PumpOnDuration\",\"01:30:00\"", "\"FlowRate\",\"2.00\"",
                     "\"Volume\",\"180.0\"", "\"AverageTemperature\",\"22.0\"", "<Event1>" }, first.Take(12));
                 Assert.Contains("\"Error\",\"Temporary blockage\"", first);
-                string[] last = File.ReadAllLines(Path.Combine(Drive, "7654321_2024-06-02_08-00-00.csv"));
+                string[] last = File.ReadAllLines(Path.Combine(ProgramRun.Drive, "7654321_2024-06-02_08-00-00.csv"));
                 Assert.Contains("\"Type\",\"TWA\"", last);
                 Assert.Contains("\"Volume\",\"180.0\"", last);
 
-                // Taken away: three missed polls remove the drive; back: downloaded again.
-                File.Move(pump.DataFile, pump.DataFile + ".away");
-                Assert.True(ProgramRun.WaitFor(() => !Directory.Exists(Drive), 10000), "the drive stayed");
-                run.ClearStatusTexts();
-                File.Move(pump.DataFile + ".away", pump.DataFile);
-                run.WaitForStatus(SRGeneral.DriveCreated("Apex", @"C:\"));
-                Assert.Equal(2, Directory.GetFiles(Drive).Length);
+                run.AssertDriveGoesAndComesBack(
+                    () => File.Move(pump.DataFile, pump.DataFile + ".away"),
+                    () => File.Move(pump.DataFile + ".away", pump.DataFile),
+                    SRGeneral.DriveCreated("Apex", @"C:\"));
+                Assert.Equal(2, ProgramRun.DriveFiles().Length);
             }
         }
 
@@ -62,7 +59,7 @@ namespace FenveNor.Tests
             using (ProgramRun run = Start("apexempty"))
             {
                 run.WaitForStatus(SRGeneral.InstrumentEmpty("Apex"));
-                Assert.False(Directory.Exists(Drive));
+                Assert.False(Directory.Exists(ProgramRun.Drive));
             }
         }
 
@@ -73,7 +70,7 @@ namespace FenveNor.Tests
             using (ProgramRun run = Start("apexdigits"))
             {
                 run.WaitForStatus(SRGeneral.DriveCreated("Apex", @"C:\"), 30000);
-                Assert.Equal(2, Directory.GetFiles(Drive).Length);
+                Assert.Equal(2, ProgramRun.DriveFiles().Length);
             }
         }
 

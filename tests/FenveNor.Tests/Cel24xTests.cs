@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using FenveNor.IniFileModel;
 using FenveNor.Strings;
 using Xunit;
@@ -13,7 +12,6 @@ namespace FenveNor.Tests
     public class Cel24xTests : IDisposable
     {
         private static readonly string Link = Path.Combine(ProgramRun.Root, "cel24x");
-        private static readonly string Drive = Path.Combine(ProgramRun.Root, "work", "C:");
 
         private const string Unit = "serial = 2400123\nmodel = CEL-246\nbegin run\n"
             + "\"Start\",\"2024-05-14 09:30:00\"\n\"Interval (s)\",\"60\"\n\"LAeq\",\"54.3\"\n"
@@ -44,16 +42,12 @@ namespace FenveNor.Tests
                 run.WaitForStatus(SRGeneral.DriveCreated("CEL-246", @"C:\"));
                 run.AssertShownInOrder(SRGeneral.InstrumentDetected("CEL-246"), SRGeneral.DownloadRunXOfY(1, 1), SRGeneral.DownloadComplete(1));
 
-                Assert.Equal(new[] { "2400123_2024-05-14_09-30-00.csv" }, Directory.GetFiles(Drive).Select(Path.GetFileName));
+                Assert.Equal(new[] { "2400123_2024-05-14_09-30-00.csv" }, ProgramRun.DriveFiles());
                 Assert.Equal(new[] { "\"Start\",\"2024-05-14 09:30:00\"", "\"Interval (s)\",\"60\"", "\"LAeq\",\"54.3\"", "<Profile \"Time\",\"LAeq\">",
                     "\"2024-05-14 09:30:00\",52.1", "\"2024-05-14 09:31:00\",53.6", "\"2024-05-14 09:32:00\",55.0", "<End>" },
-                    File.ReadAllLines(Path.Combine(Drive, "2400123_2024-05-14_09-30-00.csv")));
+                    File.ReadAllLines(Path.Combine(ProgramRun.Drive, "2400123_2024-05-14_09-30-00.csv")));
 
-                unit.Stop();
-                Assert.True(ProgramRun.WaitFor(() => !Directory.Exists(Drive), 10000), "the drive stayed");
-                run.ClearStatusTexts();
-                unit.Start();
-                run.WaitForStatus(SRGeneral.DriveCreated("CEL-246", @"C:\"));
+                run.AssertDriveGoesAndComesBack(() => unit.Stop(), () => unit.Start(), SRGeneral.DriveCreated("CEL-246", @"C:\"));
             }
         }
 
@@ -64,7 +58,7 @@ namespace FenveNor.Tests
             using (ProgramRun run = Start("cel24xempty"))
             {
                 run.WaitForStatus(SRGeneral.InstrumentEmpty("CEL-242"));
-                Assert.False(Directory.Exists(Drive));
+                Assert.False(Directory.Exists(ProgramRun.Drive));
             }
         }
 

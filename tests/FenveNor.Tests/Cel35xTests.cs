@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using FenveNor.IniFileModel;
 using FenveNor.Strings;
 using Xunit;
@@ -12,7 +11,6 @@ namespace FenveNor.Tests
     public class Cel35xTests
     {
         private static readonly string Link = Path.Combine(ProgramRun.Root, "ttyCel35");
-        private static readonly string Drive = Path.Combine(ProgramRun.Root, "work", "C:");
 
         private const string Meter = "Serial = 2345678\nVariant = 350\n"
             + "[run]\nStart = 2024-07-01 10:00:00\nDuration = 00:03:00\nRange Offset = 40.0\nSample Count = 180\nLAeq = 85.2\nLAFmax = 99.1\n135dB = 2\n"
@@ -27,11 +25,6 @@ namespace FenveNor.Tests
             return new ProgramRun("/env:" + environment);
         }
 
-        private static string[] Files()
-        {
-            return Directory.GetFiles(Drive).Select(Path.GetFileName).OrderBy(name => name).ToArray();
-        }
-
         [Fact]
         public void MeterIsDownloadedToADriveThatGoesWithTheMeterAndComesBack()
         {
@@ -41,21 +34,20 @@ namespace FenveNor.Tests
                 run.WaitForStatus(SRGeneral.DriveCreated("CEL-35X", @"C:\"));
                 run.AssertShownInOrder(SRGeneral.InstrumentDetected("CEL-35X"), SRGeneral.DownloadBlockXOfY(6, 6), SRGeneral.DownloadComplete(2));
 
-                Assert.Equal(new[] { "2345678_2024-07-01_10-00-00.csv", "2345678_2024-07-01_14-00-00.csv" }, Files());
-                string[] first = File.ReadAllLines(Path.Combine(Drive, "2345678_2024-07-01_10-00-00.csv"));
+                Assert.Equal(new[] { "2345678_2024-07-01_10-00-00.csv", "2345678_2024-07-01_14-00-00.csv" }, ProgramRun.DriveFiles());
+                string[] first = File.ReadAllLines(Path.Combine(ProgramRun.Drive, "2345678_2024-07-01_10-00-00.csv"));
                 Assert.Contains("<Run>", first);
                 Assert.Contains("\"Duration\",\"00:03:00\"", first);
                 Assert.Contains("\"LAeq\",\"85.2\"", first);
                 Assert.Contains("\"LAFmax\",\"99.1\"", first);
                 Assert.Contains("<Peak Count>", first);
-                Assert.Contains("\"LAeq\",\"91.7\"", File.ReadAllLines(Path.Combine(Drive, "2345678_2024-07-01_14-00-00.csv")));
+                Assert.Contains("\"LAeq\",\"91.7\"", File.ReadAllLines(Path.Combine(ProgramRun.Drive, "2345678_2024-07-01_14-00-00.csv")));
 
-                File.Move(meter.DataFile, meter.DataFile + ".away");
-                Assert.True(ProgramRun.WaitFor(() => !Directory.Exists(Drive), 10000), "the drive stayed");
-                run.ClearStatusTexts();
-                File.Move(meter.DataFile + ".away", meter.DataFile);
-                run.WaitForStatus(SRGeneral.DriveCreated("CEL-35X", @"C:\"));
-                Assert.Equal(2, Files().Length);
+                run.AssertDriveGoesAndComesBack(
+                    () => File.Move(meter.DataFile, meter.DataFile + ".away"),
+                    () => File.Move(meter.DataFile + ".away", meter.DataFile),
+                    SRGeneral.DriveCreated("CEL-35X", @"C:\"));
+                Assert.Equal(2, ProgramRun.DriveFiles().Length);
             }
         }
 
@@ -66,7 +58,7 @@ namespace FenveNor.Tests
             using (ProgramRun run = Start("cel35xempty"))
             {
                 run.WaitForStatus(SRGeneral.InstrumentEmpty("CEL-35X"));
-                Assert.False(Directory.Exists(Drive));
+                Assert.False(Directory.Exists(ProgramRun.Drive));
             }
         }
 
@@ -77,8 +69,8 @@ namespace FenveNor.Tests
             using (ProgramRun run = Start("cel35xnopeaks"))
             {
                 run.WaitForStatus(SRGeneral.DriveCreated("CEL-35X", @"C:\"));
-                Assert.Equal(2, Files().Length);
-                Assert.DoesNotContain("<Peak Count>", File.ReadAllLines(Path.Combine(Drive, "2345678_2024-07-01_10-00-00.csv")));
+                Assert.Equal(2, ProgramRun.DriveFiles().Length);
+                Assert.DoesNotContain("<Peak Count>", File.ReadAllLines(Path.Combine(ProgramRun.Drive, "2345678_2024-07-01_10-00-00.csv")));
             }
         }
 

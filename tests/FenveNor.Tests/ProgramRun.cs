@@ -20,6 +20,10 @@ namespace FenveNor.Tests
     {
         public static readonly string Root = Path.Combine(Path.GetTempPath(), "fenvenor-tests-" + Process.GetCurrentProcess().Id);
         public static readonly string Repository = FindRepository();
+        /// <summary>
+        /// The drive the program maps: a link named "C:" in its current folder.
+        /// </summary>
+        public static readonly string Drive = Path.Combine(Root, "work", "C:");
 
         public readonly MainForm Form;
         private readonly Thread thread;
@@ -116,9 +120,22 @@ namespace FenveNor.Tests
             Assert.True(next == texts.Length, "\"" + string.Join("\", \"", texts) + "\" not shown in order in: " + string.Join(" | ", shown));
         }
 
-        public void ClearStatusTexts()
+        public static string[] DriveFiles()
         {
+            return Directory.GetFiles(Drive).Select(Path.GetFileName).OrderBy(name => name).ToArray();
+        }
+
+        /// <summary>
+        /// The instrument goes away: three missed polls remove the drive. It comes back: it is
+        /// downloaded to a drive again.
+        /// </summary>
+        public void AssertDriveGoesAndComesBack(Action away, Action back, string driveCreated)
+        {
+            away();
+            Assert.True(WaitFor(() => !Directory.Exists(Drive), 10000), "the drive stayed");
             lock (statusTexts) statusTexts.Clear();
+            back();
+            WaitForStatus(driveCreated);
         }
 
         /// <summary>
