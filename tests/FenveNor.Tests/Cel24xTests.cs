@@ -52,6 +52,22 @@ namespace FenveNor.Tests
         }
 
         [Fact]
+        public void FullDownloadAfterAnInterruptedOneHoldsOnlyItsOwnRuns()
+        {
+            string secondRun = "begin run\n\"Start\",\"2024-05-15 14:05:30\"\n<End>\nend run\n";
+            using (Simulator unit = new Simulator("cel24x-sim.py", Link, Unit + secondRun.Replace("<End>", "<End" + new string('-', 44) + ">")))
+            using (ProgramRun run = Start("cel24xinterrupted"))
+            {
+                run.WaitForStatus(SRGeneral.UnableToDownloadInstrument("CEL-246"));
+                unit.Stop();
+                File.WriteAllText(unit.DataFile, Unit + secondRun);
+                unit.Start();
+                run.WaitForStatus(SRGeneral.DriveCreated("CEL-246", @"C:\"));
+                Assert.Equal(new[] { "2400123_2024-05-14_09-30-00.csv", "2400123_2024-05-15_14-05-30.csv" }, ProgramRun.DriveFiles());
+            }
+        }
+
+        [Fact]
         public void UnitWithoutRunsIsReportedEmpty()
         {
             using (new Simulator("cel24x-sim.py", Link, "serial = 2400999\nmodel = CEL-242\n"))

@@ -253,6 +253,7 @@ namespace FenveNor.InstrumentModel.Cel24xModel {
 					// Kept to compare with the serial number read after the download and catch a
 					// swap of unit.
 					lastStartSerialNumber = ReadSerialNumber();
+					ClearRunData();
                     //get # of runs
                     response = SendCommand(READ_RUN_COUNT_COMMAND, false);
                     if (response == null) return EDownloadResult.BAD_COMMUNICATIONS;
