@@ -1128,7 +1128,7 @@ namespace FenveNor
 				// Puts the window in the bottom-right corner of the working area, which excludes
 				// the taskbar. For example, on a 1920×1040 working area a 300×200 form goes to
 				// (1620, 840).
-				this.SetBounds((r.Width - defaultWidth), (r.Height - defaultHeight), defaultWidth, defaultHeight);
+				this.SetBounds((r.Right - defaultWidth), (r.Bottom - defaultHeight), defaultWidth, defaultHeight);
 
 				// Also shows the form, so each message box through ApplicationMessageBox brings
 				// the window back out of the tray.
@@ -1331,6 +1331,7 @@ namespace FenveNor
 			// on OK.
 			if (optionsForm.ShowDialog() != DialogResult.OK)
 			{
+				optionsForm.Dispose();
 				return;
 			}
 
@@ -1339,6 +1340,7 @@ namespace FenveNor
 				Instrument instrument = instruments.GetInstrument(i);
 				instrument.OptionTabPage = optionsForm.GetTabPage(i);
 			}
+			optionsForm.Dispose();
 		}
 
 		// ====================================================================================================
@@ -1400,6 +1402,7 @@ namespace FenveNor
 		{
 			HelpModel.AboutModel.AboutForm	about = new HelpModel.AboutModel.AboutForm();
 			about.ShowDialog();
+			about.Dispose();
 		}
 	}
 }

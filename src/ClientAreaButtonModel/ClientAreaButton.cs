@@ -147,12 +147,14 @@ namespace FenveNor.ClientAreaButtonModel
         protected override void OnPaint(PaintEventArgs pevent)
         {
             Rectangle rectangle = pevent.ClipRectangle;
-            RECT updateRect = new RECT(rectangle);
-            RECT clipArea = updateRect;
+            // The button is drawn over its whole client area; only the clip area is painted.
+            RECT updateRect = new RECT(ClientRectangle);
+            RECT clipArea = new RECT(rectangle);
 			
 
             /* Erase the background */
-            pevent.Graphics.DrawRectangle(new Pen(BackColor), pevent.ClipRectangle);
+            using (Pen backPen = new Pen(BackColor))
+                pevent.Graphics.DrawRectangle(backPen, pevent.ClipRectangle);
 
             // A zero handle means no theme data is available, for example with visual styles off,
             // and the button falls back to ControlPaint drawing.

@@ -114,13 +114,14 @@ namespace FenveNor.ConversionModel
                 return null;
             }
 
-            // Strings of zero or one character are returned unchanged.
-            if (text.Length < 2)
+            // Strings of zero or one character, and strings not held in speech marks, are returned
+            // unchanged.
+            if (text.Length < 2 || text[0] != '"' || text[text.Length-1] != '"')
             {
                 return text;
             }
 
-            // Removes the first and last characters whatever they are, so "\"ab\"" gives ab.
+            // Removes the speech marks at both ends, so "\"ab\"" gives ab.
             return (text.Substring(1, text.Length-2));
         }
 

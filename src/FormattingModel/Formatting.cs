@@ -31,21 +31,24 @@ namespace FenveNor.FormattingModel
         /// </summary>
         public static double RoundToPointFive(double d)
         {
-            // Only an exact fractional .5 survives. 2.3 gives 2, 2.5 stays 2.5, 2.7 gives 3, and
-            // -2.7 gives -3.
+            // Fractions below .25 drop, from .25 to below .75 become .5, and the rest round up. 2.2
+            // gives 2, 2.3 and 2.7 give 2.5, 2.8 gives 3, and -2.8 gives -3.
             double sign = d < 0 ? -1 : 1;		// determine sign
 
             d = Math.Abs(d);					// convert to positive
             double whole  = (long) d;			// truncate to whole part
 
             double frac = d - whole;		// extract fractional part 0.0 - 0.9
-            if (frac < 0.5)
+            if (frac < 0.25)
             {
                 frac = 0;
             }
+            else if (frac < 0.75)
+            {
+                frac = 0.5;
+            }
 
-            // An exact .5 passes both tests and is kept as it is.
-            if (frac > 0.5)
+            if (frac >= 0.75)
             {
                 whole++;
                 frac = 0;

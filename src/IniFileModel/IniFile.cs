@@ -268,12 +268,13 @@ namespace FenveNor.IniFileModel {
       }
 
       // use an xml document to read xml
+      System.IO.StreamReader streamReader = null;
       try {
         // create a new xml document
         xmlDocument = new XmlDocument();
 
         // instantiate a stream reader so the encoding can be ensured
-        System.IO.StreamReader streamReader =
+        streamReader =
           new System.IO.StreamReader(path, encoding);
 
         // use a text reader for loading
@@ -287,13 +288,17 @@ namespace FenveNor.IniFileModel {
 
         // clean up
         xmlTextReader.Close();
-        // The readers are closed only on success. An exception skips this step and jumps to the
-        // handler.
         streamReader.Close();
       }
 
       // exception
       catch (Exception exception) {
+        // the reader is closed on failure too
+        if (streamReader != null)
+          streamReader.Close();
+        // A document that failed to load has no root, so it is dropped: reads then give the
+        // defaults and writes do nothing.
+        xmlDocument = null;
         // display the exception
         MessageBox.Show(exception.Message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         return;
@@ -336,25 +341,16 @@ namespace FenveNor.IniFileModel {
       if (!dirty)
         return true;
 
-      // kill the physical file
-      if (System.IO.File.Exists(path)) {
-        // delete the file
-        try {
-          // The old file is deleted before the new one is written. If saving then fails, no
-          // settings file remains, and the next start rebuilds it from the embedded default.
-          System.IO.File.Delete(path);
-        }
-        catch (Exception exception) {
-          MessageBox.Show(exception.Message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
-          return false;
-        }
-      }
+      // The document is written to a new file first, so a failed save leaves the old file as it
+      // was.
+      string newPath = path + ".new";
 
       // write the document
+      System.IO.StreamWriter streamWriter = null;
       try {
         // instantiate a stream writer so the encoding can be ensured
-        System.IO.StreamWriter streamWriter =
-          new System.IO.StreamWriter(path, false, encoding);
+        streamWriter =
+          new System.IO.StreamWriter(newPath, false, encoding);
 
         // write the document
         xmlDocument.Save(streamWriter);
@@ -365,9 +361,23 @@ namespace FenveNor.IniFileModel {
 
       // exception
       catch (Exception exception) {
+        // the writer is closed on failure too
+        if (streamWriter != null)
+          streamWriter.Close();
         // present the exception
         MessageBox.Show(exception.Message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         // Dirty stays set, so a later call tries the save again.
+        return false;
+      }
+
+      // kill the physical file and put the new one in its place
+      try {
+        if (System.IO.File.Exists(path))
+          System.IO.File.Delete(path);
+        System.IO.File.Move(newPath, path);
+      }
+      catch (Exception exception) {
+        MessageBox.Show(exception.Message, Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         return false;
       }
 
@@ -403,11 +413,12 @@ namespace FenveNor.IniFileModel {
         // do not resolve external entities
         xmlTextReader.XmlResolver = null;
 
-        // instantiate a writer so the encoding can be ensured
-        XmlTextWriter xmlTextWriter = new XmlTextWriter(path, encoding);
-
         // load the document
         xmlDocument.Load(xmlTextReader);
+
+        // instantiate a writer so the encoding can be ensured; the file is created only once the
+        // default has loaded
+        XmlTextWriter xmlTextWriter = new XmlTextWriter(path, encoding);
 
         // write the document
         xmlDocument.Save(xmlTextWriter);
@@ -693,10 +704,11 @@ namespace FenveNor.IniFileModel {
       // get a node at the section location
       XmlNode sectionNode = root.SelectSingleNode(GetSectionPath(section));
 
-      // Only the first section with that name is removed. The document is not marked dirty, so the
-      // removal reaches disk only if another write follows.
-      if (sectionNode != null)
+      // Only the first section with that name is removed, and the document is then dirty.
+      if (sectionNode != null) {
         root.RemoveChild(sectionNode);
+        dirty = true;
+      }
 
       // Returns true whether or not the section existed.
       return true;

@@ -76,11 +76,11 @@ namespace FenveNor.VersionModel {
         /// Dynamically constructed. Do not change this string.
         /// </summary>
         /// <remarks>
-        /// Development number is always omitted from display if it is equal to DEVELOPMENT_NUMBER.
+        /// Development number is omitted from display while it is "00".
         /// </remarks>
         public static string Version {
             get {
-                if (DEVELOPMENT_NUMBER == DEVELOPMENT_NUMBER) {
+                if (DEVELOPMENT_NUMBER == "00") {
                     return PROJECT_NUMBER + "." + SHORT_VERSION_NUMBER;
 
                 } else {

@@ -320,6 +320,8 @@ namespace FenveNor.VirtualDriveModel
               // letter again.
               success = false;
               }
+            else
+              continue;
           }
 
         if (success)

@@ -47,6 +47,32 @@ namespace FenveNor.Tests
         }
 
         [Fact]
+        public void ButtonUncoveredInPartIsPaintedAsWhenUncoveredWhole()
+        {
+            using (ProgramRun run = new ProgramRun("/env:paint"))
+            {
+                Assert.True(run.OnUi(() =>
+                {
+                    ClientAreaCloseButton button = run.Field<ClientAreaCloseButton>("clientAreaCloseButton");
+                    Rectangle corner = new Rectangle(0, 0, button.Width / 2, button.Height / 2);
+                    Bitmap whole = new Bitmap(button.Width, button.Height), part = new Bitmap(button.Width, button.Height);
+                    foreach (Bitmap bitmap in new[] { whole, part })
+                        using (Graphics graphics = Graphics.FromImage(bitmap))
+                        {
+                            Rectangle clip = bitmap == whole ? button.ClientRectangle : corner;
+                            graphics.SetClip(clip);
+                            typeof(ClientAreaButton).GetMethod("OnPaint", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, new object[] { new PaintEventArgs(graphics, clip) });
+                        }
+                    for (int x = 0; x < corner.Width; x++)
+                        for (int y = 0; y < corner.Height; y++)
+                            if (whole.GetPixel(x, y) != part.GetPixel(x, y))
+                                return false;
+                    return true;
+                }), "the uncovered corner is painted otherwise than the whole button");
+            }
+        }
+
+        [Fact]
         public void EnvironmentKeepsItsOwnSettingsAndLanguageSetsTheCulture()
         {
             File.Delete(ProgramRun.SettingsFile("alpha"));

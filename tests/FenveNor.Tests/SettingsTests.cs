@@ -27,14 +27,17 @@ namespace FenveNor.Tests
             Assert.False(CommandLine.ParameterExists("env"));
         }
 
-        private static void Initialise(string environment, string expectedMessage = null)
+        /// <summary>
+        /// Reads the settings of an environment; returns the message it reported, if asked for.
+        /// </summary>
+        private static string Initialise(string environment, bool reports = false)
         {
             CommandLine.Process(new[] { "/env:" + environment });
             Thread initialise = new Thread(IniFile.Initialise);
             initialise.Start();
-            if (expectedMessage != null)
-                Assert.Equal(expectedMessage, ProgramRun.DismissMessageBox());
+            string message = reports ? ProgramRun.DismissMessageBox() : null;
             Assert.True(initialise.Join(10000));
+            return message;
         }
 
         [Fact]
@@ -58,6 +61,12 @@ namespace FenveNor.Tests
             Assert.False(IniFile.ReadBool("test", "capital", true));
             Assert.True(IniFile.ReadBool("test", "flag", false));
             Assert.True(IniFile.ReadBool("test", "empty", true));
+
+            Assert.True(IniFile.Write());
+            Assert.True(IniFile.DeleteSection("test"));
+            Assert.True(IniFile.Write());
+            Initialise("rules");
+            Assert.False(IniFile.TestForSection("test"));
         }
 
         [Theory]
@@ -70,11 +79,23 @@ namespace FenveNor.Tests
             string content = File.ReadAllText(file).Replace("<entry name=\"version\">1</entry>", version).Replace("</FenveNor>", "<section name=\"test\"><entry name=\"flag\">true</entry></section></FenveNor>");
             File.WriteAllText(file, content);
 
-            Initialise("version", version.Contains(">2<") ? SRGeneral.ErrorLaterIniVersion : SRGeneral.ErrorBadIniVersion);
+            Assert.Equal(version.Contains(">2<") ? SRGeneral.ErrorLaterIniVersion : SRGeneral.ErrorBadIniVersion, Initialise("version", true));
             Assert.False(IniFile.ReadBool("test", "flag", false));
             IniFile.WriteBool("test", "flag", false);
             Assert.True(IniFile.Write());
             Assert.Equal(content, File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void MalformedFileIsReportedAndWritesGoNowhere()
+        {
+            ProgramRun.WriteSettings("malformed", "test", "flag", "true");
+            string file = ProgramRun.SettingsFile("malformed");
+            File.WriteAllText(file, File.ReadAllText(file).Replace("</FenveNor>", ""));
+
+            Assert.NotEmpty(Initialise("malformed", true));
+            IniFile.WriteBool("test", "flag", false);
+            Assert.True(IniFile.ReadBool("test", "flag", true));
         }
     }
 }
