@@ -33,16 +33,18 @@
 #   # comment                 lines starting with # are ignored everywhere, also inside runs
 #   serial = 2400123          the serial number (spaces around the value are dropped)
 #   model = CEL-246           the model
+#   bad sum = GETNEXTLINE     replies to these commands (names, space separated) carry a wrong
+#                             sum, as a garbled reply would
 #   begin run                 starts a run; every following line is one line of the run,
 #   ...                       sent verbatim (blank lines too), until
 #   end run                   which ends it. Runs are numbered 1, 2, ... in file order.
 # Other lines outside runs are ignored (noted on stderr). No runs: GETRUNS answers 0.
-# How the program reads the lines (Cel24x.DownloadInstrument): first fields and values are
-# unquoted by dropping their first and last character, so write "Start","2024-05-14 09:30:00"
-# and "Interval (s)","60" (name starting with Interval, whole seconds). After a line starting
+# How the program reads the lines (Cel24x.DownloadInstrument): first fields and values lose the
+# speech marks around them, if any, e.g. "Start","2024-05-14 09:30:00" and "Interval (s)",60
+# (name starting with Interval, whole seconds). After a line starting
 # with <Profile, every line up to the next line starting with < is a profile line: records
-# joined by & are split, and a record whose first field is a quoted count, e.g. "3",..., is
-# written with Start + count x Interval in place of the count; other profile records are dropped.
+# joined by & are split, and a record whose first field is a count, e.g. "3",..., is written
+# with Start + count x Interval in place of the count; other profile records are dropped.
 import os
 import re
 import sys
@@ -94,9 +96,9 @@ def load(path):
     return settings, runs
 
 
-def reply(name, value):
+def reply(name, value, bad_sum=False):
     text = "<%s(%s)" % (name, value)
-    return "%s%02X>" % (text, sum(text.encode("ascii", "replace")) & 0xFF)
+    return "%s%02X>" % (text, (sum(text.encode("ascii", "replace")) + bad_sum) & 0xFF)
 
 
 def main():
@@ -132,7 +134,8 @@ def main():
                 if current[1] < len(lines):
                     value = lines[current[1]]
                     current[1] += 1
-            answer = reply(name, value).encode("ascii", "replace")
+            bad_sum = name in settings.get("bad sum", "").upper().split()
+            answer = reply(name, value, bad_sum).encode("ascii", "replace")
             if len(answer) > REPORT - 1:
                 log("reply to %s is %d characters, more than 64; nothing sent: %s"
                     % (command, len(answer), answer.decode()))

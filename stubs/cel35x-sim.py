@@ -31,9 +31,10 @@ Behaviour
   bytes 0-1. Blocks past the stored data are all zeros. Cel35x.cs does not read the size byte;
   the simulator sends the block length in 16-bit words there (0x43 long, 0x0B short), as the
   commands do.
-- Any other command, and command 3 when "Peak Counts = no", gets a 22-byte reply with error
-  byte 1. Cel35x.cs takes an error to the first peak-count request to mean "this meter keeps no
-  peak counts", and then writes the runs without a <Peak Count> section.
+- Any other command, and command 3 when "Peak Counts = no" or past the blocks that
+  "Peak Counts = n" serves, gets a 22-byte reply with error byte 1. Cel35x.cs takes an error
+  to the first peak-count request to mean "this meter keeps no peak counts", and then writes
+  the runs without a <Peak Count> section.
 
 Data file format: plain text, one "key = value" per line. Keys ignore case and extra spaces,
 "#" starts a comment, and blank lines do not count. The per-run keys are the names the program
@@ -48,7 +49,8 @@ writes into its .csv files, so a run's file can be checked against its block lin
                                   memory left over as free, so the program reads just the
                                   128-byte blocks the runs take up.
     Peak Counts = yes             the default; "no" makes a meter that answers peak-count
-                                  requests with an error.
+                                  requests with an error, and a number n one that answers
+                                  only the first n peak-count blocks (16 runs a block).
   [run]   starts a run. Runs are stored, and numbered by the program (RunNumber 1, 2, ...),
           in file order. Give each run its own start second, because the program names the
           file <serial>_<start>.csv.
@@ -64,6 +66,7 @@ writes into its .csv files, so a run's file can be checked against its block lin
     LAeq, LCeq, Lavg Fixed, LAIeq, Zpeak, Cpeak, Apeak, LASmax, LAFmax, LAImax, LASmin,
     LAFmin, LAImin = dB, from Range Offset to Range Offset + 204.8, shown to 0.1 dB.
     LCeq is shown only by a 352.
+    LCeq Dose = number            8-byte total after LCeq, in 256ths (shown to 0.1, by a 352)
     Zpeak Time, Cpeak Time, Apeak Time, LASmax Time, ... LAImin Time = yyyy-mm-dd hh:mm:ss.
     The meter keeps only day and time of day, so the time must fall in the start's month, or
     in the next month on a day before the start day.
@@ -76,9 +79,7 @@ writes into its .csv files, so a run's file can be checked against its block lin
     Profile = Cpeak LAeq Lavg Zpeak   one line per minute, in dB: from Range Offset to
                                       Range Offset + 102.375, steps of 0.025.
   Keys left out default to 0, "no", the start time or 00:00:00, and levels to Range Offset.
-  RunNumber, ProfileRecordCount and Pa2Sec are worked out by the program. On a 352 the
-  program reads LCeq Dose from the bytes that hold Underrange Duration and Over 140 dB
-  Duration, so it cannot be set separately.
+  RunNumber, ProfileRecordCount and Pa2Sec are worked out by the program.
 """
 
 import datetime
@@ -101,7 +102,7 @@ SPANS = {'overload duration': 104, 'underrange duration': 108, 'over 140 db dura
 FLOATS = {'pa2hrs': 42, 'dose fixed': 46}
 CALS = {'after': 2, 'before': 12}      # 10-byte blocks: SPL(2) pot dB(1) raw pot(1) date(6)
 HISTOGRAMS = {'q3': 120, 'q5': 236}    # 116-byte blocks: total(8) 20 bins(5 each) over 90(8)
-OTHER_RUN_KEYS = {'start', 'duration', 'range offset', 'sample count', 'overload',
+OTHER_RUN_KEYS = {'start', 'duration', 'range offset', 'sample count', 'overload', 'lceq dose',
                   'battery low', '135db', '137db', '140db', 'profile'}
 RUN_KEYS = (set(LEVELS) | set(TIMES) | set(SPANS) | set(FLOATS) | OTHER_RUN_KEYS
             | {c + s for c in CALS for s in (' cal date', ' cal pot', ' cal pot db', ' cal spl')}
@@ -203,6 +204,7 @@ def cumulative_record(run):
                                               (2 ** 31 - 1) // 10, key))
     for key, at in FLOATS.items():
         struct.pack_into('<f', rec, at, float(get(key)))
+    rec[354:362] = round(float(get('lceq dose')) * 256).to_bytes(8, 'little')
     struct.pack_into('<I', rec, 116, count(int(get('sample count')), 1, 0, 2 ** 31 - 1,
                                            'Sample Count'))   # read as a signed int
     for which, at in CALS.items():
@@ -269,8 +271,11 @@ def build_meter(path):
     for run in runs:
         peaks += struct.pack('<HHHH', *(int(run.get(k, '0')) for k in ('135db', '137db', '140db')),
                              0)
-    if meter.get('peak counts', 'yes').lower() == 'no':
+    served = meter.get('peak counts', 'yes').lower()
+    if served == 'no':
         peaks = None
+    elif served.isdigit():
+        peaks = peaks[:int(served) * 128]
     now = datetime.datetime.now()
     header = bytearray(128)
     # Model 350 in BCD, variant, firmware 1.0, English, memories of 2 x 16 KB.
@@ -318,7 +323,7 @@ def answer(command, path):
         return reply(0, header)
     if command[3] == 2:
         return reply(0, stored[block * 128:block * 128 + 128].ljust(128, b'\0'))
-    if command[3] == 3 and peaks is not None:
+    if command[3] == 3 and peaks is not None and block * 128 < len(peaks):
         return reply(0, peaks[block * 128:block * 128 + 128].ljust(128, b'\0'))
     return reply(1)
 

@@ -73,6 +73,7 @@ namespace FenveNor.InstrumentModel {
 		public bool ProgressVisible {
 			set {
 				progress.Visible = value;
+				progress.Refresh();
 			}
 		}
 		#endregion Properties

@@ -64,6 +64,20 @@ namespace FenveNor.Tests
         }
 
         [Fact]
+        public void SampleFileThatCannotBeWrittenFailsTheDownload()
+        {
+            using (ProgramRun run = Start("apexunwritable"))
+            {
+                run.BlockFileWhenShown(SRGeneral.DownloadBlockXOfY(3, 3), "7654321_2024-06-01_09-00-00.csv");
+                using (new Simulator("apex-sim.py", Link, Pump))
+                {
+                    run.WaitForStatus(SRGeneral.UnresolvedError);
+                    Assert.False(Directory.Exists(ProgramRun.Drive));
+                }
+            }
+        }
+
+        [Fact]
         public void BlockNumbersAreTriedWithTwoAndThreeDigits()
         {
             using (new Simulator("apex-sim.py", Link, "digits = 3\n" + Pump))

@@ -68,6 +68,44 @@ namespace FenveNor.Tests
         }
 
         [Fact]
+        public void FieldsWithoutSpeechMarksAreReadAsTheyStand()
+        {
+            string unit = "serial = 2400123\nmodel = CEL-246\nbegin run\n\"Start\",\"2024-05-14 09:30:00\"\n\"Interval (s)\",60\n"
+                + "<Profile \"Time\",\"LAeq\">\n10,52.1\n<End>\nend run\n";
+            using (new Simulator("cel24x-sim.py", Link, unit))
+            using (ProgramRun run = Start("cel24xunquoted"))
+            {
+                run.WaitForStatus(SRGeneral.DriveCreated("CEL-246", @"C:\"));
+                Assert.Contains("\"2024-05-14 09:40:00\",52.1", File.ReadAllLines(Path.Combine(ProgramRun.Drive, "2400123_2024-05-14_09-30-00.csv")));
+            }
+        }
+
+        [Fact]
+        public void RepliesWithAWrongSumFailTheDownload()
+        {
+            using (new Simulator("cel24x-sim.py", Link, "bad sum = GETNEXTLINE\n" + Unit))
+            using (ProgramRun run = Start("cel24xbadsum"))
+            {
+                run.WaitForStatus(SRGeneral.UnableToDownloadInstrument("CEL-246"));
+                Assert.False(Directory.Exists(ProgramRun.Drive));
+            }
+        }
+
+        [Fact]
+        public void RunFileThatCannotBeWrittenFailsTheDownload()
+        {
+            using (ProgramRun run = Start("cel24xunwritable"))
+            {
+                run.BlockFileWhenShown(SRGeneral.DownloadRunXOfY(1, 1), "2400123_2024-05-14_09-30-00.csv");
+                using (new Simulator("cel24x-sim.py", Link, Unit))
+                {
+                    run.WaitForStatus(SRGeneral.UnresolvedError);
+                    Assert.False(Directory.Exists(ProgramRun.Drive));
+                }
+            }
+        }
+
+        [Fact]
         public void UnitWithoutRunsIsReportedEmpty()
         {
             using (new Simulator("cel24x-sim.py", Link, "serial = 2400999\nmodel = CEL-242\n"))

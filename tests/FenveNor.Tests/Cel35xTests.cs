@@ -62,15 +62,36 @@ namespace FenveNor.Tests
             }
         }
 
-        [Fact]
-        public void MeterWithoutPeakCountsStillGivesItsRuns()
+        /// <summary>
+        /// A meter that keeps no peak counts, and one whose second peak-count block never comes.
+        /// </summary>
+        [Theory]
+        [InlineData("no", 0)]
+        [InlineData("1", 15)]
+        public void MeterWithoutPeakCountsStillGivesItsRuns(string peakCounts, int moreRuns)
         {
-            using (new Simulator("cel35x-sim.py", Link, "Peak Counts = no\n" + Meter))
+            string meter = "Peak Counts = " + peakCounts + "\n" + Meter;
+            for (int i = 0; i < moreRuns; i++)
+                meter += "[run]\nStart = 2024-07-02 10:" + i.ToString("00") + ":00\n";
+            using (new Simulator("cel35x-sim.py", Link, meter))
             using (ProgramRun run = Start("cel35xnopeaks"))
             {
-                run.WaitForStatus(SRGeneral.DriveCreated("CEL-35X", @"C:\"));
-                Assert.Equal(2, ProgramRun.DriveFiles().Length);
+                run.WaitForStatus(SRGeneral.DriveCreated("CEL-35X", @"C:\"), 40000);
+                Assert.Equal(2 + moreRuns, ProgramRun.DriveFiles().Length);
                 Assert.DoesNotContain("<Peak Count>", File.ReadAllLines(Path.Combine(ProgramRun.Drive, "2345678_2024-07-01_10-00-00.csv")));
+            }
+        }
+
+        [Fact]
+        public void PlusMeterGivesLCeqAndItsDose()
+        {
+            using (new Simulator("cel35x-sim.py", Link, Meter.Replace("Variant = 350", "Variant = 352").Replace("LAeq = 85.2", "LAeq = 85.2\nLCeq = 88.0\nLCeq Dose = 12.5\nUnderrange Duration = 00:01:00")))
+            using (ProgramRun run = Start("cel35xplus"))
+            {
+                run.WaitForStatus(SRGeneral.DriveCreated("CEL-35X", @"C:\"));
+                string[] first = File.ReadAllLines(Path.Combine(ProgramRun.Drive, "2345678_2024-07-01_10-00-00.csv"));
+                Assert.Contains("\"LCeq\",\"88.0\"", first);
+                Assert.Contains("\"LCeq Dose\",\"12.5\"", first);
             }
         }
 

@@ -202,6 +202,20 @@ namespace FenveNor.Tests
             return (ComboBox)page.Controls.Find("ports", true)[0];
         }
 
+        /// <summary>
+        /// Makes a file of a download impossible to write: when the status shows the text, a
+        /// folder of the file's name is put in the drive folder that the download fills.
+        /// </summary>
+        public void BlockFileWhenShown(string text, string fileName)
+        {
+            FieldInfo folder = typeof(MainForm).Assembly.GetType("FenveNor.VirtualDriveModel.VirtualDrive").GetField("virtualFolder", BindingFlags.NonPublic | BindingFlags.Static);
+            OnUi(() => status.TextChanged += (s, e) =>
+            {
+                if (status.Text == text)
+                    Directory.CreateDirectory(Path.Combine((string)folder.GetValue(null), fileName));
+            });
+        }
+
         public static bool WaitFor(Func<bool> condition, int timeout)
         {
             Stopwatch watch = Stopwatch.StartNew();

@@ -255,8 +255,16 @@ namespace FenveNor.InstrumentModel.ApexModel
                 {
                     record.RecalculateSampleInfo();
                 }
-                // Files are written only after a complete and consistent download.
-                this.WriteInfoToDrive();
+                // Files are written only after a complete and consistent download. A file that
+                // cannot be written fails the download.
+                try
+                {
+                    this.WriteInfoToDrive();
+                }
+                catch (Exception)
+                {
+                    return EDownloadResult.UNRESOLVED_ERROR;
+                }
             }
             else
             {
@@ -601,8 +609,7 @@ namespace FenveNor.InstrumentModel.ApexModel
 
         /// <summary>
         /// This writes one CSV per sample into virtualFolder and does nothing when the folder is
-        /// null. A file that fails to write is skipped without notice, and the loop moves on to the
-        /// next sample.
+        /// null. A file that fails to write is closed, and the error is passed on to the caller.
         /// </summary>
         public override void WriteInfoToDrive()
         {
@@ -616,9 +623,10 @@ namespace FenveNor.InstrumentModel.ApexModel
                     // with the same start second overwrite each other, because the writer does not
                     // append.
                     string filePath = base.virtualFolder + Path.DirectorySeparatorChar + sampleRecord.BuildFilename(base.lastFoundSerialNumber) + ".csv";
+                    StreamWriter logWriter = null;
                     try
                     {
-                        StreamWriter logWriter = new StreamWriter(filePath, false);
+                        logWriter = new StreamWriter(filePath, false);
                         logWriter.WriteLine("<ApexData>");
                         WriteQuotedStrings(ref logWriter, "Version", "109-04");
                         sampleRecord.WriteInfoToFile(ref logWriter);
@@ -649,6 +657,11 @@ namespace FenveNor.InstrumentModel.ApexModel
                     }
                     catch (Exception)
                     {
+                        if (logWriter != null)
+                        {
+                            logWriter.Close();
+                        }
+                        throw;
                     }
                     runIndex++;
                 }
@@ -918,7 +931,7 @@ namespace FenveNor.InstrumentModel.ApexModel
 
             /// <summary>
             /// The summary block must come before the event blocks written by the caller. Write
-            /// errors are swallowed here.
+            /// errors are passed on to the caller.
             /// </summary>
             public void WriteInfoToFile(ref StreamWriter writer)
             {
@@ -936,6 +949,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
 

@@ -78,9 +78,11 @@ namespace FenveNor.InstrumentModel.ApexModel {
 				return portsCopy;
 			}
 			set {
-				// Clearing the items resets the selection, so set PortIndex or PortString after
-				// this.
+				// Clearing the items resets the selection and its copies, so set PortIndex or
+				// PortString after this.
 				ports.Items.Clear();
+				portIndexCopy = -1;
+				selectedItemCopy = null;
 				if (value != null) {
 					ports.Items.AddRange(value);
 				}

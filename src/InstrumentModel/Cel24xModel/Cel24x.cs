@@ -283,7 +283,10 @@ namespace FenveNor.InstrumentModel.Cel24xModel {
 						int progressUpdateMod = numLines / 100;
                         for (int lineIndex = 0; lineIndex < numLines; lineIndex++) {
                             response = SendCommand(READ_NEXT_LINE_COMMAND, false);
-                            if (response == null) return EDownloadResult.BAD_COMMUNICATIONS;
+                            if (response == null) {
+                                runRecord.DeleteTempFile();
+                                return EDownloadResult.BAD_COMMUNICATIONS;
+                            }
                             if (progressUpdateMod > 0 && (lineIndex % progressUpdateMod) == 0) {
 								MainForm.Instance.UpdateStatus(-1, -1, lineIndex);
 							}
@@ -385,7 +388,7 @@ namespace FenveNor.InstrumentModel.Cel24xModel {
                 // overwrite one file.
                 string filename = virtualFolder + Path.DirectorySeparatorChar + runRecord.BuildFilename(lastFoundSerialNumber) + RunRecord.EXTENSION;
 				MainForm.Instance.UpdateStatus(0, runRecord.lineCount, 0);
-				StreamWriter writer;
+				StreamWriter writer = null;
 				try {
 					writer = new StreamWriter(filename, false);
 					runRecord.WriteInfoToFile(ref writer);
@@ -393,6 +396,9 @@ namespace FenveNor.InstrumentModel.Cel24xModel {
 					writer.Close();
 					writer = null;
 				} catch (Exception) {
+					// A run that cannot be written fails the download.
+					if (writer != null) writer.Close();
+					throw;
 				}
                 runRecordIndex++;
             }
@@ -455,6 +461,9 @@ namespace FenveNor.InstrumentModel.Cel24xModel {
                     if (extract) {
                         if (this.ExtractReplyText(result, out result)) {
                             int length = result.Length;
+                        } else {
+                            // A malformed reply, or one whose sum does not match, is no reply.
+                            result = null;
                         }
                     }
                 }
@@ -621,17 +630,18 @@ namespace FenveNor.InstrumentModel.Cel24xModel {
 				return true;
 			}
 			/// <summary>
-			/// Copies the temp file into the given writer; read errors are ignored, so the output
-			/// can stop early.
+			/// Copies the temp file into the given writer; a read or write error closes the temp
+			/// file and is passed on to the caller.
 			/// </summary>
 			public void WriteInfoToFile(ref StreamWriter writer) {
 				int lineCount = 0;
 				int progressUpdateMod = this.lineCount / 100;
                 // Guards the modulo below against 0 when there are fewer than 100 lines.
                 if (progressUpdateMod == 0) progressUpdateMod = 1;
+                StreamReader reader = null;
                 try {
                     string line;
-                    StreamReader reader = new StreamReader(tempFileName);
+                    reader = new StreamReader(tempFileName);
                     while ((line = reader.ReadLine()) != null) {
                         if ((lineCount % progressUpdateMod) == 0) {
                             MainForm.Instance.UpdateStatus(lineCount);
@@ -642,6 +652,8 @@ namespace FenveNor.InstrumentModel.Cel24xModel {
                     reader.Close();
                     MainForm.Instance.UpdateStatus(this.lineCount);
                 } catch (Exception) {
+                    if (reader != null) reader.Close();
+                    throw;
 				}
 			}
 			public string BuildFilename(string serialNumber) {

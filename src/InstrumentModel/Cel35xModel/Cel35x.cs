@@ -459,6 +459,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                             byte[] myBlockPk = null;
 
                             // Try this instrument command a maximum of 10 times.
+                            pkDownloadOK = false;
                             for (int blockNumber = 0; blockNumber < 10; blockNumber++)
                             {
                                 // Explicitly try to send
@@ -560,8 +561,16 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                 // Was the conversion good?
                 if (ok)
                 {
-                    // Write out the run data to the cover drive.
-                    this.WriteInfoToDrive();
+                    // Write out the run data to the cover drive. A run that cannot be written
+                    // fails the download.
+                    try
+                    {
+                        this.WriteInfoToDrive();
+                    }
+                    catch (Exception)
+                    {
+                        return EDownloadResult.UNRESOLVED_ERROR;
+                    }
                 }
 
                 lastDownloadRunCount = myHeader.runsSaved;
@@ -1555,12 +1564,12 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                 // Construct a path and file name, use serial number as first part of name
                 String fullName = virtualFolder + Path.DirectorySeparatorChar + sampleRecord.BuildFilename(lastFoundSerialNumber) + SampleRecord.EXTENSION;
 
-                // A failure to create or write one file is swallowed, and the remaining runs are
-                // still written.
+                // A failure to create or write one file closes it and is passed on to the caller.
+                StreamWriter streamWriter = null;
                 try
                 {
                     // Create the output stream
-                    StreamWriter streamWriter = new StreamWriter(fullName, false);
+                    streamWriter = new StreamWriter(fullName, false);
 
                     // Write common header information
                     streamWriter.WriteLine(FILE_HEADER);
@@ -1579,7 +1588,12 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                 }
                 catch (Exception)
                 {
-                    // Unable to create the file for some reason.
+                    // Unable to create or write the file for some reason.
+                    if (streamWriter != null)
+                    {
+                        streamWriter.Close();
+                    }
+                    throw;
                 }
 
                 run++;
@@ -2567,7 +2581,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                     // milliseconds.
                     runTime += Conversion.BcdToInt(data[31]) * (60 * 1000);
                     runTime += Conversion.BcdToInt(data[32]) * 1000;
-                    runTime += Conversion.BcdToInt(data[33]) / 10;
+                    runTime += Conversion.BcdToInt(data[33]) * 10;
                     duration = new LongHourTimeSpan(runTime);
 
                     // Use add method to add time - Note milliseconds are spurious.
@@ -2733,8 +2747,8 @@ namespace FenveNor.InstrumentModel.Cel35xModel
 
                         byte[] longBuffer = new byte[8];
 
-                        // The LCeq Dose value is held as an 8 byte total
-                        Array.Copy(data, 108, longBuffer, 0, 8);
+                        // The LCeq Dose value is held as an 8 byte total, after LCeq
+                        Array.Copy(data, 354, longBuffer, 0, 8);
                         this.lceqDose = HistogramByteToTotal(longBuffer);
                     }
 
@@ -3464,7 +3478,8 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                 }
                 catch (Exception)
                 {
-                    // Unable to write the run for some reason.
+                    // Unable to write the run for some reason: the caller is told.
+                    throw;
                 }
             }
 

@@ -64,8 +64,10 @@ namespace FenveNor.InstrumentModel.Cel35xModel
             get { return portsCopy; }
             set
             {
-                // Clearing the items also clears the selection.
+                // Clearing the items also clears the selection and its copies.
                 this.ports.Items.Clear();
+                portIndexCopy = -1;
+                selectedItemCopy = null;
                 if (value != null)
                 {
                     this.ports.Items.AddRange(value);
