@@ -814,7 +814,7 @@ namespace FenveNor.InstrumentModel.ApexModel
         /// </summary>
         public class EventRecordCollection : CollectionBase
         {
-            public void Add(Apex.SampleRecord.EventRecord eventRecord)
+            public void Add(SampleRecord.EventRecord eventRecord)
             {
                 base.List.Add(eventRecord);
             }
@@ -828,7 +828,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                 base.List.RemoveAt(index);
             }
 
-            public virtual Apex.SampleRecord.EventRecord this[int index]
+            public virtual SampleRecord.EventRecord this[int index]
             {
                 get
                 {
@@ -836,7 +836,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                     {
                         throw new IndexOutOfRangeException();
                     }
-                    return (Apex.SampleRecord.EventRecord) base.List[index];
+                    return (SampleRecord.EventRecord) base.List[index];
                 }
             }
         }
@@ -859,15 +859,15 @@ namespace FenveNor.InstrumentModel.ApexModel
             public const string ERROR = "Error";
             public const string VOLUME = "Volume";
             public bool error = false;
-            public FenveNor.InstrumentModel.ApexModel.Apex.EventRecordCollection events = new FenveNor.InstrumentModel.ApexModel.Apex.EventRecordCollection();
-            public FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.SampleTypeClass sampleType = new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.SampleTypeClass();
-            public FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.ApexDateTime startTime = new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.ApexDateTime();
+            public EventRecordCollection events = new EventRecordCollection();
+            public EventRecord.SampleTypeClass sampleType = new EventRecord.SampleTypeClass();
+            public EventRecord.ApexDateTime startTime = new EventRecord.ApexDateTime();
             public LongHourTimeSpan duration = new LongHourTimeSpan();
-            public FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.ApexDateTime endTime = new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.ApexDateTime();
+            public EventRecord.ApexDateTime endTime = new EventRecord.ApexDateTime();
             public LongHourTimeSpan pumpOnDuration = new LongHourTimeSpan();
-            public FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.FlowRateClass flowRate = new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.FlowRateClass();
-            public FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.TemperatureClass averageTemperature = new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.TemperatureClass();
-            public FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.VolumeClass volume = new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.VolumeClass();
+            public EventRecord.FlowRateClass flowRate = new EventRecord.FlowRateClass();
+            public EventRecord.TemperatureClass averageTemperature = new EventRecord.TemperatureClass();
+            public VolumeClass volume = new VolumeClass();
 
             /// <summary>
             /// The name uses a format that is safe in file names. Samples with no events use
@@ -897,7 +897,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                 long pumpOnDurationMilliSeconds = 0;
                 double temperatureMillisecondProductSum = 0;
                 double volumelMillisecondProductSum = 0;
-                foreach (FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord eventRecord in this.events)
+                foreach (EventRecord eventRecord in this.events)
                 {
                     long tmpPumpOnMilliSeconds = eventRecord.pumpOnDuration.TotalMilliseconds;
                     fullDurationMilliSeconds += eventRecord.duration.TotalMilliseconds;
@@ -911,22 +911,22 @@ namespace FenveNor.InstrumentModel.ApexModel
                 }
                 // The type, start and flow rate come from the first event. A sample with no events
                 // gets default values.
-                this.sampleType = (this.events.Count > 0) ? new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.SampleTypeClass(this.events[0].sampleType)
-                    : new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.SampleTypeClass();
-                this.startTime = (this.events.Count > 0) ? new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.ApexDateTime(this.events[0].startTime)
-                    : new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.ApexDateTime();
+                this.sampleType = (this.events.Count > 0) ? new EventRecord.SampleTypeClass(this.events[0].sampleType)
+                    : new EventRecord.SampleTypeClass();
+                this.startTime = (this.events.Count > 0) ? new EventRecord.ApexDateTime(this.events[0].startTime)
+                    : new EventRecord.ApexDateTime();
                 this.duration = new LongHourTimeSpan(fullDurationMilliSeconds);
                 // The end time is the last event's end, which includes any gaps between events.
                 // With no events it falls back to start plus the summed duration.
-                this.endTime = (this.events.Count > 0) ? new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.ApexDateTime(this.events[this.events.Count - 1].endTime)
-                    : new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.ApexDateTime(this.startTime.AddMilliseconds(this.duration.TotalMilliseconds));
+                this.endTime = (this.events.Count > 0) ? new EventRecord.ApexDateTime(this.events[this.events.Count - 1].endTime)
+                    : new EventRecord.ApexDateTime(this.startTime.AddMilliseconds(this.duration.TotalMilliseconds));
                 this.pumpOnDuration = new LongHourTimeSpan(pumpOnDurationMilliSeconds);
-                this.flowRate = (this.events.Count > 0) ? new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.FlowRateClass(this.events[0].flowRate)
-                    : new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.FlowRateClass();
-                this.volume = new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.VolumeClass(volumelMillisecondProductSum);
+                this.flowRate = (this.events.Count > 0) ? new EventRecord.FlowRateClass(this.events[0].flowRate)
+                    : new EventRecord.FlowRateClass();
+                this.volume = new VolumeClass(volumelMillisecondProductSum);
                 // With no pump-on time, the average would divide by zero, so it is left at 0.0.
-                this.averageTemperature = (this.pumpOnDuration.TotalMilliseconds > 0L) ? new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.TemperatureClass(temperatureMillisecondProductSum / ((double) this.pumpOnDuration.TotalMilliseconds))
-                    : new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.TemperatureClass();
+                this.averageTemperature = (this.pumpOnDuration.TotalMilliseconds > 0L) ? new EventRecord.TemperatureClass(temperatureMillisecondProductSum / ((double) this.pumpOnDuration.TotalMilliseconds))
+                    : new EventRecord.TemperatureClass();
             }
 
             /// <summary>
@@ -981,7 +981,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                     this.volume = Formatting.RoundToPointZeroOne(value);
                 }
 
-                public VolumeClass(Apex.SampleRecord.VolumeClass value)
+                public VolumeClass(VolumeClass value)
                 {
                     this.volume = 0.0;
                     this.volume = value.volume;
@@ -992,7 +992,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                     return this.volume.ToString("0.0");
                 }
 
-                public static implicit operator double(Apex.SampleRecord.VolumeClass value)
+                public static implicit operator double(VolumeClass value)
                 {
                     return value.volume;
                 }
@@ -1003,14 +1003,14 @@ namespace FenveNor.InstrumentModel.ApexModel
                 public const string HEADER_PREFIX = "<Event";
                 public const string TYPE = "Type";
                 private int runNumber;
-                public FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.SampleTypeClass sampleType = new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.SampleTypeClass();
-                public FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.ApexDateTime startTime = new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.ApexDateTime();
-                public FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.ApexDateTime endTime = new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.ApexDateTime();
-                public FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.FlowRateClass flowRate = new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.FlowRateClass();
-                public FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.TemperatureClass temperature = new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.TemperatureClass();
+                public SampleTypeClass sampleType = new SampleTypeClass();
+                public ApexDateTime startTime = new ApexDateTime();
+                public ApexDateTime endTime = new ApexDateTime();
+                public FlowRateClass flowRate = new FlowRateClass();
+                public TemperatureClass temperature = new TemperatureClass();
                 public LongHourTimeSpan duration = new LongHourTimeSpan();
                 public LongHourTimeSpan pumpOnDuration = new LongHourTimeSpan();
-                private FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass eventError = new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass();
+                private EventErrorClass eventError = new EventErrorClass();
 
                 /// <summary>
                 /// The text is read by fixed offsets as two-digit day, month, year, hour, minute
@@ -1042,7 +1042,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                 public bool SetError(string value)
                 {
                     bool validError = false;
-                    this.eventError = new FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass(value);
+                    this.eventError = new EventErrorClass(value);
                     validError = this.eventError.Valid;
                     return validError;
                 }
@@ -1084,7 +1084,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                     }
                 }
 
-                public FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass EventError
+                public EventErrorClass EventError
                 {
                     get
                     {
@@ -1103,40 +1103,40 @@ namespace FenveNor.InstrumentModel.ApexModel
                     private const string FATAL_BLOCKAGE_ERROR_STRING_LONG = "Fatal blockage";
                     private const string BATTERY_ERROR_STRING_LONG = "Battery Error";
                     private bool valid;
-                    private FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode errorCode;
+                    private EErrorCode errorCode;
 
                     public EventErrorClass()
                     {
                         this.valid = false;
-                        this.errorCode = FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.NO_ERROR;
+                        this.errorCode = EErrorCode.NO_ERROR;
                     }
 
-                    public EventErrorClass(FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode errorValue)
+                    public EventErrorClass(EErrorCode errorValue)
                     {
                         this.valid = false;
-                        this.errorCode = FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.NO_ERROR;
+                        this.errorCode = EErrorCode.NO_ERROR;
                         try
                         {
-                            FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode requestedCode = errorValue;
+                            EErrorCode requestedCode = errorValue;
                             switch (requestedCode)
                             {
-                                case Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.NO_ERROR:
-                                    this.errorCode = FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.NO_ERROR;
+                                case EErrorCode.NO_ERROR:
+                                    this.errorCode = EErrorCode.NO_ERROR;
                                     this.valid = true;
                                     break;
 
-                                case Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.TEMPORARY_BLOCKAGE:
-                                    this.errorCode = FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.TEMPORARY_BLOCKAGE;
+                                case EErrorCode.TEMPORARY_BLOCKAGE:
+                                    this.errorCode = EErrorCode.TEMPORARY_BLOCKAGE;
                                     this.valid = true;
                                     break;
 
-                                case Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.FATAL_BLOCKAGE:
-                                    this.errorCode = FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.FATAL_BLOCKAGE;
+                                case EErrorCode.FATAL_BLOCKAGE:
+                                    this.errorCode = EErrorCode.FATAL_BLOCKAGE;
                                     this.valid = true;
                                     break;
 
-                                case Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.BATTERY_ERROR:
-                                    this.errorCode = FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.BATTERY_ERROR;
+                                case EErrorCode.BATTERY_ERROR:
+                                    this.errorCode = EErrorCode.BATTERY_ERROR;
                                     this.valid = true;
                                     break;
                             }
@@ -1153,7 +1153,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                     public EventErrorClass(string errorValue)
                     {
                         this.valid = false;
-                        this.errorCode = FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.NO_ERROR;
+                        this.errorCode = EErrorCode.NO_ERROR;
                         try
                         {
                             string str;
@@ -1167,25 +1167,25 @@ namespace FenveNor.InstrumentModel.ApexModel
                                         {
                                             if (str == "E3")
                                             {
-                                                this.errorCode = FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.BATTERY_ERROR;
+                                                this.errorCode = EErrorCode.BATTERY_ERROR;
                                                 this.valid = true;
                                             }
                                         }
                                         else
                                         {
-                                            this.errorCode = FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.FATAL_BLOCKAGE;
+                                            this.errorCode = EErrorCode.FATAL_BLOCKAGE;
                                             this.valid = true;
                                         }
                                     }
                                     else
                                     {
-                                        this.errorCode = FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.TEMPORARY_BLOCKAGE;
+                                        this.errorCode = EErrorCode.TEMPORARY_BLOCKAGE;
                                         this.valid = true;
                                     }
                                 }
                                 else
                                 {
-                                    this.errorCode = FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.NO_ERROR;
+                                    this.errorCode = EErrorCode.NO_ERROR;
                                     this.valid = true;
                                 }
                             }
@@ -1199,16 +1199,16 @@ namespace FenveNor.InstrumentModel.ApexModel
                     {
                         switch (this.errorCode)
                         {
-                            case FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.NO_ERROR:
+                            case EErrorCode.NO_ERROR:
                                 return "No Error";
 
-                            case FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.TEMPORARY_BLOCKAGE:
+                            case EErrorCode.TEMPORARY_BLOCKAGE:
                                 return "Temporary blockage";
 
-                            case FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.FATAL_BLOCKAGE:
+                            case EErrorCode.FATAL_BLOCKAGE:
                                 return "Fatal blockage";
 
-                            case FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode.BATTERY_ERROR:
+                            case EErrorCode.BATTERY_ERROR:
                                 return "Battery Error";
                         }
                         return "No Error";
@@ -1222,7 +1222,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                         }
                     }
 
-                    public FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.EventErrorClass.EErrorCode ErrorCode
+                    public EErrorCode ErrorCode
                     {
                         get
                         {
@@ -1269,7 +1269,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                         this.flowRate = Formatting.RoundToPointZeroOne(value);
                     }
 
-                    public FlowRateClass(Apex.SampleRecord.EventRecord.FlowRateClass value)
+                    public FlowRateClass(FlowRateClass value)
                     {
                         this.flowRate = 0.0;
                         this.flowRate = value.flowRate;
@@ -1280,7 +1280,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                         return this.flowRate.ToString("0.00");
                     }
 
-                    public static implicit operator double(Apex.SampleRecord.EventRecord.FlowRateClass value)
+                    public static implicit operator double(FlowRateClass value)
                     {
                         return value.flowRate;
                     }
@@ -1306,10 +1306,10 @@ namespace FenveNor.InstrumentModel.ApexModel
 
                     public ApexDateTime(string value)
                     {
-                        this.dateTime = Apex.SampleRecord.EventRecord.ConvertToDateTime(value);
+                        this.dateTime = ConvertToDateTime(value);
                     }
 
-                    public ApexDateTime(Apex.SampleRecord.EventRecord.ApexDateTime value)
+                    public ApexDateTime(ApexDateTime value)
                     {
                         this.dateTime = (DateTime) value;
                     }
@@ -1317,9 +1317,9 @@ namespace FenveNor.InstrumentModel.ApexModel
                     /// <summary>
                     /// The result is a new instance, and the value is not changed in place.
                     /// </summary>
-                    public Apex.SampleRecord.EventRecord.ApexDateTime AddMilliseconds(long ms)
+                    public ApexDateTime AddMilliseconds(long ms)
                     {
-                        return new Apex.SampleRecord.EventRecord.ApexDateTime(this.dateTime.AddMilliseconds((double) ms));
+                        return new ApexDateTime(this.dateTime.AddMilliseconds((double) ms));
                     }
 
                     public override string ToString()
@@ -1332,7 +1332,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                         return this.dateTime.ToString(format);
                     }
 
-                    public static implicit operator DateTime(Apex.SampleRecord.EventRecord.ApexDateTime value)
+                    public static implicit operator DateTime(ApexDateTime value)
                     {
                         return value.dateTime;
                     }
@@ -1340,14 +1340,14 @@ namespace FenveNor.InstrumentModel.ApexModel
 
                 public class SampleTypeClass
                 {
-                    private FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.SampleTypeClass.ESampleType sampleType;
+                    private ESampleType sampleType;
 
                     public SampleTypeClass()
                     {
-                        this.sampleType = FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.SampleTypeClass.ESampleType.NORMAL;
+                        this.sampleType = ESampleType.NORMAL;
                     }
 
-                    public SampleTypeClass(FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.SampleTypeClass.ESampleType value)
+                    public SampleTypeClass(ESampleType value)
                     {
                         this.sampleType = value;
                     }
@@ -1357,7 +1357,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                         this.sampleType = this.Parse(value);
                     }
 
-                    public SampleTypeClass(Apex.SampleRecord.EventRecord.SampleTypeClass value)
+                    public SampleTypeClass(SampleTypeClass value)
                     {
                         this.sampleType = value.sampleType;
                     }
@@ -1365,17 +1365,17 @@ namespace FenveNor.InstrumentModel.ApexModel
                     /// <summary>
                     /// Only "T" maps to TWA. Every other value, including null, is NORMAL.
                     /// </summary>
-                    private FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.SampleTypeClass.ESampleType Parse(string value)
+                    private ESampleType Parse(string value)
                     {
                         if (value == "N")
                         {
-                            return FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.SampleTypeClass.ESampleType.NORMAL;
+                            return ESampleType.NORMAL;
                         }
                         if (value == "T")
                         {
-                            return FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.SampleTypeClass.ESampleType.TWA;
+                            return ESampleType.TWA;
                         }
-                        return FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.SampleTypeClass.ESampleType.NORMAL;
+                        return ESampleType.NORMAL;
                     }
 
                     public override string ToString()
@@ -1383,18 +1383,18 @@ namespace FenveNor.InstrumentModel.ApexModel
                         string s = FenveNor.Strings.SRApex.SampleTypeUnknown;
                         switch (this.sampleType)
                         {
-                            case FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.SampleTypeClass.ESampleType.NORMAL:
+                            case ESampleType.NORMAL:
                                 s = FenveNor.Strings.SRApex.SampleTypeNormal;
                                 return s;
 
-                            case FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.SampleTypeClass.ESampleType.TWA:
+                            case ESampleType.TWA:
                                 s = FenveNor.Strings.SRApex.SampleTypeTWA;
                                 return s;
                         }
                         return s;
                     }
 
-                    public static implicit operator FenveNor.InstrumentModel.ApexModel.Apex.SampleRecord.EventRecord.SampleTypeClass.ESampleType(Apex.SampleRecord.EventRecord.SampleTypeClass value)
+                    public static implicit operator ESampleType(SampleTypeClass value)
                     {
                         return value.sampleType;
                     }
@@ -1435,7 +1435,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                         this.temperature = Formatting.RoundToPointZeroOne(value);
                     }
 
-                    public TemperatureClass(Apex.SampleRecord.EventRecord.TemperatureClass value)
+                    public TemperatureClass(TemperatureClass value)
                     {
                         this.temperature = 0.0;
                         this.temperature = value.temperature;
@@ -1446,7 +1446,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                         return this.temperature.ToString("0.0");
                     }
 
-                    public static implicit operator double(Apex.SampleRecord.EventRecord.TemperatureClass value)
+                    public static implicit operator double(TemperatureClass value)
                     {
                         return value.temperature;
                     }
@@ -1459,7 +1459,7 @@ namespace FenveNor.InstrumentModel.ApexModel
         /// </summary>
         public class SampleRecordCollection : CollectionBase
         {
-            public void Add(Apex.SampleRecord sampleRecord)
+            public void Add(SampleRecord sampleRecord)
             {
                 base.List.Add(sampleRecord);
             }
@@ -1473,7 +1473,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                 base.List.RemoveAt(index);
             }
 
-            public virtual Apex.SampleRecord this[int index]
+            public virtual SampleRecord this[int index]
             {
                 get
                 {
@@ -1481,7 +1481,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                     {
                         throw new IndexOutOfRangeException();
                     }
-                    return (Apex.SampleRecord) base.List[index];
+                    return (SampleRecord) base.List[index];
                 }
             }
         }
