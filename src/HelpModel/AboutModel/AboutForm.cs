@@ -61,9 +61,9 @@ namespace FenveNor.HelpModel.AboutModel
 
                 // Add part number
                 item = new ListViewItem(SRGeneral.PartNumber);
-                // The part number is a fixed literal rather than read from assembly attributes, so
-                // it changes only when this line is edited.
-                item.SubItems.Add("131109A");
+                // The part number is the drawing number of VersionClass, not read from assembly
+                // attributes.
+                item.SubItems.Add(VersionClass.DRAWING_NUMBER);
                 infoList.Items.Add(item);
 
                 // Add version

@@ -4,6 +4,7 @@ namespace FenveNor.InstrumentModel.ApexModel
     using FenveNor.IniFileModel;
     using FenveNor.ResourceModel;
     using FenveNor.SerialPortModel;
+    using FenveNor.VersionModel;
     using System;
     using System.Collections;
     using System.Drawing;
@@ -53,7 +54,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                             {
                                 // Byte 1 of a reply holds the response type. 2 is the acknowledge
                                 // value, and 3 is defined as the negative one.
-                                if (rpbuf[1] == 2)
+                                if (rpbuf[1] == ACK_RESPONSE_BYTE)
                                 {
                                     ackReply = true;
                                     reply = this.GetStringFromBuffer(ref rpbuf);
@@ -90,7 +91,7 @@ namespace FenveNor.InstrumentModel.ApexModel
         {
             string reply = null;
             bool ackReply;
-            this.SendCommand("glserial\r", quick, true, out reply, out ackReply);
+            this.SendCommand(GLSERIAL_COMMAND, quick, true, out reply, out ackReply);
             if (reply != null)
             {
                 reply = reply.TrimEnd(new char[] { '\r' });
@@ -279,10 +280,10 @@ namespace FenveNor.InstrumentModel.ApexModel
             // Every frame starts at 0x45 bytes, the largest packet, and is cut down to its real
             // size at the end. Zero-filling means any unused data bytes inside the block are sent,
             // and included in the CRC, as 0.
-            byte[] buf = new byte[0x45];
+            byte[] buf = new byte[MAX_PACKET_SIZE];
             Array.Clear(buf, 0, buf.Length);
-            buf[0] = 0x54;
-            buf[1] = 1;
+            buf[0] = SYNC_BYTE;
+            buf[1] = ACK_BYTE;
             // Byte 2 carries 0x40 ORed with the size code in its low nibble. The receiver, through
             // CalcBufferBlockSize, masks that byte with 15 and reads only the code. For
             // "glserial\r" (9 chars) the block is 16 and the code is 9, giving 0x49.
@@ -538,7 +539,7 @@ namespace FenveNor.InstrumentModel.ApexModel
         private byte[] ReadReply()
         {
             int bufCount = 0;
-            byte[] buffer = new byte[0x45];
+            byte[] buffer = new byte[MAX_PACKET_SIZE];
             int bufferLength = buffer.Length;
             bool replyOK = false;
             bool getLength = true;
@@ -594,7 +595,7 @@ namespace FenveNor.InstrumentModel.ApexModel
             string model = null;
             string reply;
             bool ackReply;
-            if ((this.SendCommand("gmodel\r", true, out reply, out ackReply) && ackReply) && ((reply != null) && (reply.Length > 0)))
+            if ((this.SendCommand(GMODEL_COMMAND, true, out reply, out ackReply) && ackReply) && ((reply != null) && (reply.Length > 0)))
             {
                 model = reply.Substring(0, reply.Length - 1);
             }
@@ -622,13 +623,13 @@ namespace FenveNor.InstrumentModel.ApexModel
                     // The file name is the serial number plus the sample start time. Two samples
                     // with the same start second overwrite each other, because the writer does not
                     // append.
-                    string filePath = base.virtualFolder + Path.DirectorySeparatorChar + sampleRecord.BuildFilename(base.lastFoundSerialNumber) + ".csv";
+                    string filePath = base.virtualFolder + Path.DirectorySeparatorChar + sampleRecord.BuildFilename(base.lastFoundSerialNumber) + SampleRecord.EXTENSION;
                     StreamWriter logWriter = null;
                     try
                     {
                         logWriter = new StreamWriter(filePath, false);
-                        logWriter.WriteLine("<ApexData>");
-                        WriteQuotedStrings(ref logWriter, "Version", "109-04");
+                        logWriter.WriteLine(FILE_HEADER);
+                        WriteQuotedStrings(ref logWriter, FILE_VERSION, VersionClass.SHORT_VERSION_NUMBER);
                         sampleRecord.WriteInfoToFile(ref logWriter);
                         int x = 1;
                         // Progress is updated about 100 times per file. With 450 events, y = 4, so
@@ -768,7 +769,7 @@ namespace FenveNor.InstrumentModel.ApexModel
         {
             base.instrumentName = FenveNor.Strings.SRApex.Apex;
             base.activeInSearch = FenveNor.IniFileModel.IniFile.ReadBool("apex", "activeInSearch", false);
-            this.port.PortName = FenveNor.IniFileModel.IniFile.ReadString("apex", "port", "COM1");
+            this.port.PortName = FenveNor.IniFileModel.IniFile.ReadString("apex", "port", DEFAULT_PORT);
             this.port.UseUsbInterface = FenveNor.IniFileModel.IniFile.ReadBool("apex", "useUsbInterface", true);
             this.port.BaudRate = SerialPort.EBaudRate.BAUD_9600;
             this.port.Parity = SerialPort.EParity.PARITY_NONE;
@@ -937,15 +938,15 @@ namespace FenveNor.InstrumentModel.ApexModel
             {
                 try
                 {
-                    writer.WriteLine("<SampleData>");
-                    Apex.WriteQuotedStrings(ref writer, "Type", this.sampleType.ToString());
-                    Apex.WriteQuotedStrings(ref writer, "StartTime", this.startTime.ToString());
-                    Apex.WriteQuotedStrings(ref writer, "EndTime", this.endTime.ToString());
-                    Apex.WriteQuotedStrings(ref writer, "Duration", this.duration.ToString());
-                    Apex.WriteQuotedStrings(ref writer, "PumpOnDuration", this.pumpOnDuration.ToString());
-                    Apex.WriteQuotedStrings(ref writer, "FlowRate", this.flowRate.ToString());
-                    Apex.WriteQuotedStrings(ref writer, "Volume", this.volume.ToString());
-                    Apex.WriteQuotedStrings(ref writer, "AverageTemperature", this.averageTemperature.ToString());
+                    writer.WriteLine(HEADER);
+                    Apex.WriteQuotedStrings(ref writer, TYPE, this.sampleType.ToString());
+                    Apex.WriteQuotedStrings(ref writer, START_TIME, this.startTime.ToString());
+                    Apex.WriteQuotedStrings(ref writer, END_TIME, this.endTime.ToString());
+                    Apex.WriteQuotedStrings(ref writer, DURATION, this.duration.ToString());
+                    Apex.WriteQuotedStrings(ref writer, PUMP_ON_DURATION, this.pumpOnDuration.ToString());
+                    Apex.WriteQuotedStrings(ref writer, FLOW_RATE, this.flowRate.ToString());
+                    Apex.WriteQuotedStrings(ref writer, VOLUME, this.volume.ToString());
+                    Apex.WriteQuotedStrings(ref writer, AVERAGE_TEMPERATURE, this.averageTemperature.ToString());
                 }
                 catch (Exception)
                 {
@@ -989,7 +990,7 @@ namespace FenveNor.InstrumentModel.ApexModel
 
                 public override string ToString()
                 {
-                    return this.volume.ToString("0.0");
+                    return this.volume.ToString(DEFAULT_FORMAT);
                 }
 
                 public static implicit operator double(VolumeClass value)
@@ -1064,16 +1065,16 @@ namespace FenveNor.InstrumentModel.ApexModel
 
                 public void WriteInfoToFile(ref StreamWriter writer, int index)
                 {
-                    string line = "<Event" + index.ToString() + '>';
+                    string line = HEADER_PREFIX + index.ToString() + '>';
                     writer.WriteLine(line);
-                    Apex.WriteQuotedStrings(ref writer, "Type", this.sampleType.ToString());
-                    Apex.WriteQuotedStrings(ref writer, "StartTime", this.startTime.ToString());
-                    Apex.WriteQuotedStrings(ref writer, "EndTime", this.endTime.ToString());
-                    Apex.WriteQuotedStrings(ref writer, "Duration", this.duration.ToString());
-                    Apex.WriteQuotedStrings(ref writer, "PumpOnDuration", this.pumpOnDuration.ToString());
-                    Apex.WriteQuotedStrings(ref writer, "FlowRate", this.flowRate.ToString());
-                    Apex.WriteQuotedStrings(ref writer, "AverageTemperature", this.temperature.ToString());
-                    Apex.WriteQuotedStrings(ref writer, "Error", this.eventError.ToString());
+                    Apex.WriteQuotedStrings(ref writer, TYPE, this.sampleType.ToString());
+                    Apex.WriteQuotedStrings(ref writer, START_TIME, this.startTime.ToString());
+                    Apex.WriteQuotedStrings(ref writer, END_TIME, this.endTime.ToString());
+                    Apex.WriteQuotedStrings(ref writer, DURATION, this.duration.ToString());
+                    Apex.WriteQuotedStrings(ref writer, PUMP_ON_DURATION, this.pumpOnDuration.ToString());
+                    Apex.WriteQuotedStrings(ref writer, FLOW_RATE, this.flowRate.ToString());
+                    Apex.WriteQuotedStrings(ref writer, AVERAGE_TEMPERATURE, this.temperature.ToString());
+                    Apex.WriteQuotedStrings(ref writer, ERROR, this.eventError.ToString());
                 }
 
                 public int RunNumber
@@ -1159,13 +1160,13 @@ namespace FenveNor.InstrumentModel.ApexModel
                             string str;
                             if ((str = errorValue) != null)
                             {
-                                if (!(str == "E0"))
+                                if (!(str == NO_ERROR_STRING))
                                 {
-                                    if (!(str == "E1"))
+                                    if (!(str == TEMPORARY_BLOCKAGE_ERROR_STRING))
                                     {
-                                        if (!(str == "E2"))
+                                        if (!(str == FATAL_BLOCKAGE_ERROR_STRING))
                                         {
-                                            if (str == "E3")
+                                            if (str == BATTERY_ERROR_STRING)
                                             {
                                                 this.errorCode = EErrorCode.BATTERY_ERROR;
                                                 this.valid = true;
@@ -1200,18 +1201,18 @@ namespace FenveNor.InstrumentModel.ApexModel
                         switch (this.errorCode)
                         {
                             case EErrorCode.NO_ERROR:
-                                return "No Error";
+                                return NO_ERROR_STRING_LONG;
 
                             case EErrorCode.TEMPORARY_BLOCKAGE:
-                                return "Temporary blockage";
+                                return TEMPORARY_BLOCKAGE_ERROR_STRING_LONG;
 
                             case EErrorCode.FATAL_BLOCKAGE:
-                                return "Fatal blockage";
+                                return FATAL_BLOCKAGE_ERROR_STRING_LONG;
 
                             case EErrorCode.BATTERY_ERROR:
-                                return "Battery Error";
+                                return BATTERY_ERROR_STRING_LONG;
                         }
-                        return "No Error";
+                        return NO_ERROR_STRING_LONG;
                     }
 
                     public bool Valid
@@ -1277,7 +1278,7 @@ namespace FenveNor.InstrumentModel.ApexModel
 
                     public override string ToString()
                     {
-                        return this.flowRate.ToString("0.00");
+                        return this.flowRate.ToString(DEFAULT_FORMAT);
                     }
 
                     public static implicit operator double(FlowRateClass value)
@@ -1443,7 +1444,7 @@ namespace FenveNor.InstrumentModel.ApexModel
 
                     public override string ToString()
                     {
-                        return this.temperature.ToString("0.0");
+                        return this.temperature.ToString(DEFAULT_FORMAT);
                     }
 
                     public static implicit operator double(TemperatureClass value)

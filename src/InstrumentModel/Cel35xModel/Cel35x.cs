@@ -13,6 +13,7 @@ using FenveNor.IniFileModel;
 using FenveNor.ResourceModel;
 using FenveNor.SerialPortModel;
 using FenveNor.Strings;
+using FenveNor.VersionModel;
 
 #endregion
 
@@ -1576,7 +1577,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
 
                     // Every file starts with the header tag line and then this quoted version
                     // pair.
-                    WriteQuotedStrings(ref streamWriter, FILE_VERSION, "109-04");
+                    WriteQuotedStrings(ref streamWriter, FILE_VERSION, VersionClass.SHORT_VERSION_NUMBER);
 
                     // Write information about the run
                     sampleRecord.WriteInfoToFile(ref streamWriter);
