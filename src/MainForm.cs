@@ -725,8 +725,8 @@ namespace FenveNor
 			panels.BackColor = Color.Transparent;
 
 			// The current field values act as the defaults when the INI file has no entry.
-			minimiseOnStartup = IniFile.ReadBool("startup", "minimiseOnStartup", minimiseOnStartup);
-			OpenExplorerWindowAfterDownload = IniFile.ReadBool("startup", "openExplorerWindowAfterDownload", OpenExplorerWindowAfterDownload);
+			minimiseOnStartup = IniFile.ReadBool(IniFile.STARTUP, IniFile.MINIMISE_ON_STARTUP, minimiseOnStartup);
+			OpenExplorerWindowAfterDownload = IniFile.ReadBool(IniFile.STARTUP, IniFile.OPEN_EXPLORER_WINDOW_AFTER_DOWNLOAD, OpenExplorerWindowAfterDownload);
 
 			if (notifyIconAnimation != null)
 			{
@@ -828,10 +828,10 @@ namespace FenveNor
 			//
 			// Save the options set by the user.
 			//
-			IniFile.WriteBool("startup", "minimiseOnStartup", minimiseOnStartup);
+			IniFile.WriteBool(IniFile.STARTUP, IniFile.MINIMISE_ON_STARTUP, minimiseOnStartup);
 			// The settings are saved in FormClosed before the threads are stopped, so the values
 			// are stored even if shutdown blocks later.
-			IniFile.WriteBool("startup", "openExplorerWindowAfterDownload", OpenExplorerWindowAfterDownload);
+			IniFile.WriteBool(IniFile.STARTUP, IniFile.OPEN_EXPLORER_WINDOW_AFTER_DOWNLOAD, OpenExplorerWindowAfterDownload);
 
 			//
 			// Kill the threads.

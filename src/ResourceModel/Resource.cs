@@ -20,9 +20,9 @@ namespace FenveNor.ResourceModel
 
     public static void Initialise()
       {
-      if (FenveNor.CommandLineModel.CommandLine.ParameterExists("language"))
+      if (FenveNor.CommandLineModel.CommandLine.ParameterExists(FenveNor.CommandLineModel.CommandLine.LANGUAGE))
         {
-        String language = FenveNor.CommandLineModel.CommandLine.GetParameter("language");
+        String language = FenveNor.CommandLineModel.CommandLine.GetParameter(FenveNor.CommandLineModel.CommandLine.LANGUAGE);
         CultureInfo oldUICulture = Thread.CurrentThread.CurrentUICulture;
         CultureInfo oldCulture = Thread.CurrentThread.CurrentCulture;
 

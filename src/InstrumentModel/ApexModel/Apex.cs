@@ -716,9 +716,9 @@ namespace FenveNor.InstrumentModel.ApexModel
                     }
                     // The settings are saved straight away under the "apex" section with the same
                     // keys the constructor reads. The port name is saved even when USB is chosen.
-                    FenveNor.IniFileModel.IniFile.WriteBool("apex", "activeInSearch", this.activeInSearch);
-                    FenveNor.IniFileModel.IniFile.WriteString("apex", "port", this.port.PortName);
-                    FenveNor.IniFileModel.IniFile.WriteBool("apex", "useUsbInterface", this.port.UseUsbInterface);
+                    IniFile.WriteBool(IniFile.APEX, IniFile.ACTIVE_IN_SEARCH, this.activeInSearch);
+                    IniFile.WriteString(IniFile.APEX, IniFile.PORT, this.port.PortName);
+                    IniFile.WriteBool(IniFile.APEX, IniFile.USE_USB_INTERFACE, this.port.UseUsbInterface);
                 }
             }
         }
@@ -768,9 +768,9 @@ namespace FenveNor.InstrumentModel.ApexModel
         public Apex()
         {
             base.instrumentName = FenveNor.Strings.SRApex.Apex;
-            base.activeInSearch = FenveNor.IniFileModel.IniFile.ReadBool("apex", "activeInSearch", false);
-            this.port.PortName = FenveNor.IniFileModel.IniFile.ReadString("apex", "port", DEFAULT_PORT);
-            this.port.UseUsbInterface = FenveNor.IniFileModel.IniFile.ReadBool("apex", "useUsbInterface", true);
+            base.activeInSearch = IniFile.ReadBool(IniFile.APEX, IniFile.ACTIVE_IN_SEARCH, false);
+            this.port.PortName = IniFile.ReadString(IniFile.APEX, IniFile.PORT, DEFAULT_PORT);
+            this.port.UseUsbInterface = IniFile.ReadBool(IniFile.APEX, IniFile.USE_USB_INTERFACE, true);
             this.port.BaudRate = SerialPort.EBaudRate.BAUD_9600;
             this.port.Parity = SerialPort.EParity.PARITY_NONE;
             this.port.DataBits = SerialPort.EDataBits.DATABITS_8;

@@ -119,7 +119,7 @@ namespace FenveNor.InstrumentModel.Cel24xModel {
 		#region Constructors
 		public Cel24x() : base() {
             instrumentName = Strings.SRCel24x.Cel24x;
-            activeInSearch = IniFile.ReadBool("cel-24x", "activeInSearch", true);
+            activeInSearch = IniFile.ReadBool(IniFile.CEL_24X, IniFile.ACTIVE_IN_SEARCH, true);
             hid.vid = 0x1771;
             hid.pid = 0x0F14;
 		}
@@ -585,7 +585,7 @@ namespace FenveNor.InstrumentModel.Cel24xModel {
 				if (value == null) return;
 				// Saved to the ini file so the setting persists between sessions.
 				this.activeInSearch = value.ActiveInSearch;
-                IniFile.WriteBool("cel-24x", "activeInSearch", this.activeInSearch);
+                IniFile.WriteBool(IniFile.CEL_24X, IniFile.ACTIVE_IN_SEARCH, this.activeInSearch);
             }
 		}
 		#endregion Communication

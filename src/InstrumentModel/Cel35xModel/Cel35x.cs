@@ -127,9 +127,9 @@ namespace FenveNor.InstrumentModel.Cel35xModel
             instrumentName = SRCel35x.Cel35x;
 
             // Get stored data from IniFile
-            activeInSearch = IniFile.ReadBool("cel-35x", "activeInSearch", false);
-            port.UseUsbInterface = IniFile.ReadBool("cel-35x", "useUsbInterface", true);
-            port.PortName = IniFile.ReadString("cel-35x", "port", DEFAULT_PORT);
+            activeInSearch = IniFile.ReadBool(IniFile.CEL_35X, IniFile.ACTIVE_IN_SEARCH, false);
+            port.UseUsbInterface = IniFile.ReadBool(IniFile.CEL_35X, IniFile.USE_USB_INTERFACE, true);
+            port.PortName = IniFile.ReadString(IniFile.CEL_35X, IniFile.PORT, DEFAULT_PORT);
 
             // Populate the serial port with data
             port.BaudRate = SerialPort.EBaudRate.BAUD_9600;
@@ -1675,9 +1675,9 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                 }
 
                 // Save values to ini-file
-                IniFile.WriteBool("cel-35x", "activeInSearch", activeInSearch);
-                IniFile.WriteString("cel-35x", "port", port.PortName);
-                IniFile.WriteBool("cel-35x", "useUsbInterface", port.UseUsbInterface);
+                IniFile.WriteBool(IniFile.CEL_35X, IniFile.ACTIVE_IN_SEARCH, activeInSearch);
+                IniFile.WriteString(IniFile.CEL_35X, IniFile.PORT, port.PortName);
+                IniFile.WriteBool(IniFile.CEL_35X, IniFile.USE_USB_INTERFACE, port.UseUsbInterface);
             }
         }
 

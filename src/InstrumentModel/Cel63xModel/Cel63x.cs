@@ -9,7 +9,7 @@ namespace FenveNor.InstrumentModel.Cel63xModel {
 	public class Cel63x : Instrument {
 		public Cel63x() : base() {
 			instrumentName = Strings.SRCel63x.Cel63x;
-			activeInSearch = IniFile.ReadBool("cel-63x", "activeInSearch", false);
+			activeInSearch = IniFile.ReadBool(IniFile.CEL_63X, IniFile.ACTIVE_IN_SEARCH, false);
 		}
 
 		protected override InstrumentOptionTab OptionTab {
@@ -21,7 +21,7 @@ namespace FenveNor.InstrumentModel.Cel63xModel {
 			set {
 				if (value == null) return;
 				this.activeInSearch = value.ActiveInSearch;
-				IniFile.WriteBool("cel-63x", "activeInSearch", this.activeInSearch);
+				IniFile.WriteBool(IniFile.CEL_63X, IniFile.ACTIVE_IN_SEARCH, this.activeInSearch);
 			}
 		}
 	}

@@ -9,7 +9,7 @@ namespace FenveNor.InstrumentModel.TuffModel {
 	public class Tuff : Instrument {
 		public Tuff() : base() {
 			instrumentName = Strings.SRTuff.Tuff;
-			activeInSearch = IniFile.ReadBool("tuff", "activeInSearch", false);
+			activeInSearch = IniFile.ReadBool(IniFile.TUFF, IniFile.ACTIVE_IN_SEARCH, false);
 		}
 
 		protected override InstrumentOptionTab OptionTab {
@@ -21,7 +21,7 @@ namespace FenveNor.InstrumentModel.TuffModel {
 			set {
 				if (value == null) return;
 				this.activeInSearch = value.ActiveInSearch;
-				IniFile.WriteBool("tuff", "activeInSearch", this.activeInSearch);
+				IniFile.WriteBool(IniFile.TUFF, IniFile.ACTIVE_IN_SEARCH, this.activeInSearch);
 			}
 		}
 	}
