@@ -389,7 +389,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                                 if (port.WriteBinary(myCommand))
                                 {
                                     // Catch the response
-                                    myBlock = ReadBinary(134, 1000);
+                                    myBlock = ReadBinary((int)ECommsSize.REPLY_BLOCK_LONG, (int)ECommsTimeOut.REPLY_RX);
 
                                     // Check the response is OK.
                                     ReceiveError myError = CheckReplyBlock(myBlock);
@@ -424,7 +424,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                             // A long reply is 134 bytes: 4 framing bytes, 128 payload bytes, then
                             // 2 checksum bytes. Only the payload is copied, at block * 128 in
                             // runData.
-                            Array.Copy(myBlock, 4, runData, block * blockSize, blockSize);
+                            Array.Copy(myBlock, (int)ECommsOffset.REPLY_DATA, runData, block * blockSize, blockSize);
                         } // for block ... 
 
                         //
@@ -467,7 +467,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                                 if (port.WriteBinary(myCommandPk))
                                 {
                                     // Catch the response
-                                    myBlockPk = ReadBinary(134, 1000);
+                                    myBlockPk = ReadBinary((int)ECommsSize.REPLY_BLOCK_LONG, (int)ECommsTimeOut.REPLY_RX);
 
                                     // Check the response is OK.
                                     ReceiveError myError = CheckReplyBlock(myBlockPk);
@@ -509,7 +509,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                             // Peak payloads are packed back to back in pkData. Run n's record
                             // therefore starts at n * 8, which is the offset ConvertDataToRuns
                             // reads.
-                            Array.Copy(myBlockPk, 4, pkData, blockPk * blockSize, blockSize);
+                            Array.Copy(myBlockPk, (int)ECommsOffset.REPLY_DATA, pkData, blockPk * blockSize, blockSize);
                         } // for blockPk ... 
 
                         // If there was a problem with peak count data do not use it. NOTE: This is not a problem and 
@@ -642,7 +642,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
             byte[] cumulativeBlock = new byte[CUMULATIVE_LENGTH];
             byte[] histogramBlock = new byte[HISTOGRAM_LENGTH];
             byte[] tempProfileBlock = new byte[PROFILE_LENGTH];
-            byte[] tempPeakCountBlock = new byte[8];
+            byte[] tempPeakCountBlock = new byte[(int)ECountSize.N08_COUNT_RECORD];
 
             // Iterate over all run data. Note that the buffer had been zero padded.
             MainForm.Instance.UpdateStatus(null, SRGeneral.ProcessRunXOfY(run + 1, runsProcessed), null, 0, 1, 0, MainForm.EProgressShow.UNCHANGED);
@@ -694,7 +694,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                     {
                         // Takes this run's 8-byte slot from the peak data. Run 3 (0-based) reads
                         // bytes 24 to 31.
-                        Array.Copy(allCountData, run * 8, tempPeakCountBlock, 0, 8);
+                        Array.Copy(allCountData, run * (int)ECountSize.N08_COUNT_RECORD, tempPeakCountBlock, 0, (int)ECountSize.N08_COUNT_RECORD);
                         CEL35XCountRecord tempCountRecord = new CEL35XCountRecord(tempPeakCountBlock);
 
                         if (tempCountRecord.valid)
@@ -819,11 +819,11 @@ namespace FenveNor.InstrumentModel.Cel35xModel
             port.WriteBinary(myCommand);
 
             // Get binary response - we expect 128 plus 6 bytes pad
-            byte[] data = ReadBinary(134, 1000);
+            byte[] data = ReadBinary((int)ECommsSize.REPLY_BLOCK_LONG, (int)ECommsTimeOut.REPLY_RX);
 
             // The header reply must be a long 134-byte block. A short 22-byte reply leaves the
             // header null.
-            if (data != null && data.Length == 134)
+            if (data != null && data.Length == (int)ECommsSize.REPLY_BLOCK_LONG)
             {
                 // Check the response is OK.
                 ReceiveError myError = CheckReplyBlock(data);
@@ -831,10 +831,10 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                 if (myError == ReceiveError.NONE)
                 {
                     // The header payload is the 128 bytes that follow the 4-byte reply prefix.
-                    byte[] headerData = new byte[128];
+                    byte[] headerData = new byte[(int)ECommsSize.HEADER_BLOCK];
 
                     // Relocate the data ready for conversion
-                    Array.Copy(data, 4, headerData, 0, 128);
+                    Array.Copy(data, (int)ECommsOffset.REPLY_DATA, headerData, 0, (int)ECommsSize.HEADER_BLOCK);
                     myInstrumentHeader = new CEL350HeaderRecord(headerData);
 
                     if (!myInstrumentHeader.isValid)
@@ -987,7 +987,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
             ushort cs_r;
             // The checksum is the last two bytes of either frame, low byte first, and covers
             // everything before them.
-            if (data.Length == 22)
+            if (data.Length == (int)ECommsSize.REPLY_BLOCK_SHORT)
             {
                 cs_r = (ushort)(data[(int)ECommsOffset.REPLY_SHORT_CS_1] + data[(int)ECommsOffset.REPLY_SHORT_CS_2] * 256);
             }
@@ -1221,7 +1221,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
             double total = 0;
             double exponent = -8;
 
-            for (int cntByte = 0; cntByte < 8; cntByte++)
+            for (int cntByte = 0; cntByte < (int)EHistogramSize.BYTES_IN_TOTAL; cntByte++)
             {
                 // Example: 80 01 00 00 00 00 00 00 gives 0.5 + 1 = 1.5.
                 total += data[cntByte] * Math.Pow(2.0, exponent);
@@ -1253,7 +1253,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
             double bin = 0;
             double exponent = -8;
 
-            for (int cntByte = 0; cntByte < 5; cntByte++)
+            for (int cntByte = 0; cntByte < (int)EHistogramSize.BYTES_IN_BIN; cntByte++)
             {
                 // A 5-byte bin reaches just under 2^32.
                 bin += data[cntByte] * Math.Pow(2.0, exponent);
@@ -2746,10 +2746,10 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                         lceq = Formatting.RoundToPointOne((data[352] + (data[353] * 256)) * 0.003125 +
                             rangeOffset);
 
-                        byte[] longBuffer = new byte[8];
+                        byte[] longBuffer = new byte[(int)EHistogramSize.BYTES_IN_TOTAL];
 
                         // The LCeq Dose value is held as an 8 byte total, after LCeq
-                        Array.Copy(data, 354, longBuffer, 0, 8);
+                        Array.Copy(data, 354, longBuffer, 0, (int)EHistogramSize.BYTES_IN_TOTAL);
                         this.lceqDose = HistogramByteToTotal(longBuffer);
                     }
 
@@ -2760,19 +2760,19 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                     //====================================================================================
 
                     // Remove the passthrough bytes
-                    byte[] oldCal1 = new byte[10];
+                    byte[] oldCal1 = new byte[(int)ECumulativeSize.CAL_BLOCK];
                     // Bytes 2 to 11 (the after-cal block) are zeroed while the checksum is
                     // computed, then restored. This means the stored checksum is checked as if
                     // that block were all zero.
-                    Array.Copy(data, 2, oldCal1, 0, 10);
-                    Array.Clear(data, 2, 10);
+                    Array.Copy(data, (int)ECumulativeOffset.FIRST_CAL_AFTER, oldCal1, 0, (int)ECumulativeSize.CAL_BLOCK);
+                    Array.Clear(data, (int)ECumulativeOffset.FIRST_CAL_AFTER, (int)ECumulativeSize.CAL_BLOCK);
 
                     // The checksum covers bytes 0 to 365, and the stored value sits little-endian
                     // in bytes 366 and 367.
                     ushort calcChecksum = Cel35x.CalcCheckSum(data, 366);
 
                     // Replace passthough bytes
-                    Array.Copy(oldCal1, 0, data, 2, 10);
+                    Array.Copy(oldCal1, 0, data, (int)ECumulativeOffset.FIRST_CAL_AFTER, (int)ECumulativeSize.CAL_BLOCK);
 
                     // Get the provided checksum
                     ushort readChecksum = (ushort)(data[366] + (data[367] << 8));
@@ -3014,7 +3014,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
             public double total;
 
             // The time in seconds.
-            public double[] bins = new double[20];
+            public double[] bins = new double[(int)EHistogramSize.BINS];
 
             // The time in seconds.
             public double over90;
@@ -3625,7 +3625,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
         public enum ECommsTimeOut
         {
             /// <summary>
-            /// These timeouts are in milliseconds. The block reads above pass 1000 directly.
+            /// These timeouts are in milliseconds.
             /// </summary>
             REPLY_RX = 1000,
             SEARCH_INTERVAL = 1000
