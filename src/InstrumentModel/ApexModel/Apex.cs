@@ -9,7 +9,6 @@ namespace FenveNor.InstrumentModel.ApexModel
     using System.Collections;
     using System.Drawing;
     using System.IO;
-    using System.Runtime.CompilerServices;
 
     /// <summary>
     /// This is the driver for the Apex pump. It frames commands with a sync byte, ack byte, size
@@ -120,7 +119,7 @@ namespace FenveNor.InstrumentModel.ApexModel
             if (this.port.Open())
             {
                 string serialNumber = this.ReadSerialNumber();
-                base.lastStartSerialNumber = serialNumber;
+                this.lastStartSerialNumber = serialNumber;
                 // The same index is tried as one, two and then three digits, stopping at the first
                 // width that is acknowledged. The loop below does the same for every block.
                 command = "gdata(0)\r";
@@ -192,8 +191,8 @@ namespace FenveNor.InstrumentModel.ApexModel
                     MainForm.Instance.UpdateStatus(null, Strings.SRGeneral.DownloadBlockXOfY(blockIndex, blockCount), null, 0, blockCount, blockIndex, MainForm.EProgressShow.UNCHANGED);
                 }
                 MainForm.Instance.UpdateStatus(null, string.Empty, null, -1, -1, -1, MainForm.EProgressShow.HIDE);
-                base.lastDownloadRunCount = blockCount;
-                base.lastDownloadRecoveredCount = blocks.Count;
+                this.lastDownloadRunCount = blockCount;
+                this.lastDownloadRecoveredCount = blocks.Count;
                 // Any block that got no reply ends the loop early. The count then falls short, and
                 // nothing is parsed or written.
                 if (blocks.Count != blockCount)
@@ -204,7 +203,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                 // A second serial read after the download is compared with the first. A difference
                 // means the blocks may come from two instruments.
                 string serialNumberAfter = this.ReadSerialNumber();
-                base.lastEndSerialNumber = serialNumberAfter;
+                this.lastEndSerialNumber = serialNumberAfter;
                 if (serialNumber != serialNumberAfter)
                 {
                     this.port.Close();
@@ -287,7 +286,7 @@ namespace FenveNor.InstrumentModel.ApexModel
             // Byte 2 carries 0x40 ORed with the size code in its low nibble. The receiver, through
             // CalcBufferBlockSize, masks that byte with 15 and reads only the code. For
             // "glserial\r" (9 chars) the block is 16 and the code is 9, giving 0x49.
-            buf[2] = Convert.ToByte((int) (((ushort) 0x40) | this.CalcBlockSizeCode(minBlockSize)));
+            buf[2] = (byte) (0x40 | this.CalcBlockSizeCode(minBlockSize));
             int bufIdx = 3;
             foreach (char c in command)
             {
@@ -303,7 +302,7 @@ namespace FenveNor.InstrumentModel.ApexModel
             buf[minBlockSize + 4] = (byte) crc;
             // The frame length is sync + ack + size + block + 2 CRC bytes, i.e. minBlockSize + 5.
             // "gmodel\r" (7 chars) gives 12 bytes and "glserial\r" gives 21.
-            byte[] returnBuf = new byte[(minBlockSize + 5)];
+            byte[] returnBuf = new byte[minBlockSize + 5];
             Array.Copy(buf, 0, returnBuf, 0, returnBuf.Length);
             return returnBuf;
         }
@@ -320,15 +319,15 @@ namespace FenveNor.InstrumentModel.ApexModel
             {
                 return (byte) length;
             }
-            if (length < 0x10)
+            if (length < 16)
             {
-                return 0x10;
+                return 16;
             }
-            if (length <= 0x20)
+            if (length <= 32)
             {
-                return 0x20;
+                return 32;
             }
-            return 0x40;
+            return 64;
         }
 
         /// <summary>
@@ -341,11 +340,11 @@ namespace FenveNor.InstrumentModel.ApexModel
             {
                 return (byte) length;
             }
-            if (length <= 0x10)
+            if (length <= 16)
             {
                 return 9;
             }
-            if (length <= 0x20)
+            if (length <= 32)
             {
                 return 10;
             }
@@ -366,13 +365,13 @@ namespace FenveNor.InstrumentModel.ApexModel
             }
             if (blockSizeCode == 9)
             {
-                return 0x10;
+                return 16;
             }
             if (blockSizeCode == 10)
             {
-                return 0x20;
+                return 32;
             }
-            return 0x40;
+            return 64;
         }
 
         /// <summary>
@@ -396,7 +395,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                 return false;
             }
             ushort crcCheck = this.CalculateCRC(ref buffer, 1, (ushort) (minBlockSize + 2));
-            ushort crcReply = (ushort) ((ushort) (buffer[minBlockSize + 3] << 8) | buffer[minBlockSize + 4]);
+            ushort crcReply = (ushort) ((buffer[minBlockSize + 3] << 8) | buffer[minBlockSize + 4]);
             if (crcCheck != crcReply)
             {
                 return false;
@@ -406,8 +405,8 @@ namespace FenveNor.InstrumentModel.ApexModel
 
         /// <summary>
         /// This is a 16-bit, table-driven CRC processed most-significant byte first, with a
-        /// starting value of 0. The table entries are short, and the ushort casts keep only the low
-        /// 16 bits of each step. iLength counts bytes from startIndex, and the caller must make
+        /// starting value of 0. The table entries are short, and the ushort arithmetic keeps only the
+        /// low 16 bits of each step. iLength counts bytes from startIndex, and the caller must make
         /// sure data holds startIndex + iLength bytes.
         /// </summary>
         private ushort CalculateCRC(ref byte[] data, int startIndex, ushort iLength)
@@ -417,11 +416,11 @@ namespace FenveNor.InstrumentModel.ApexModel
             while (iLength > 0)
             {
                 byte tmp = (byte) (crc >> 8);
-                tmp = (byte) (tmp ^ data[buffIndex]);
-                crc = (ushort) (crc << 8);
-                crc = (ushort) (crc ^ crcTable[tmp]);
-                buffIndex = (ushort) (buffIndex + 1);
-                iLength = (ushort) (iLength - 1);
+                tmp ^= data[buffIndex];
+                crc <<= 8;
+                crc ^= (ushort) crcTable[tmp];
+                buffIndex++;
+                iLength--;
             }
             return crc;
         }
@@ -449,7 +448,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                 string serialNumber = this.ReadSerialNumber(true);
                 if (serialNumber != null)
                 {
-                    if (serialNumber == base.lastFoundSerialNumber)
+                    if (serialNumber == this.lastFoundSerialNumber)
                     {
                         foundStatus = EDetection.FOUND_SAME;
                     }
@@ -458,14 +457,14 @@ namespace FenveNor.InstrumentModel.ApexModel
                         string model = this.ReadModel();
                         if (this.IsPermittedModel(model))
                         {
-                            base.lastFoundSerialNumber = serialNumber;
+                            this.lastFoundSerialNumber = serialNumber;
                             foundStatus = EDetection.FOUND_DIFFERENT;
                         }
                     }
                 }
                 else
                 {
-                    base.ScrapLastDetection();
+                    this.ScrapLastDetection();
                     foundStatus = EDetection.FOUND_NO;
                 }
                 this.port.Close();
@@ -478,15 +477,15 @@ namespace FenveNor.InstrumentModel.ApexModel
         }
 
         /// <summary>
-        /// After writing, this waits up to one second (0x989680 ticks = 10,000,000 × 100 ns) for
+        /// After writing, this waits up to one second (10,000,000 ticks of 100 ns) for
         /// the transmit queue to empty. Sleep(0) only yields the time slice, so the wait is a busy
         /// poll. The result is always true, whatever the queue state.
         /// </summary>
         private bool SendBuffer(byte[] buffer)
         {
             this.port.WriteBinary(buffer);
-            // 0x989680 ticks is one second.
-            long startTime = DateTime.Now.Ticks + 0x989680L;
+            // 10,000,000 ticks is one second.
+            long startTime = DateTime.Now.Ticks + 10000000L;
             while (DateTime.Now.Ticks < startTime)
             {
                 if (this.port.BytesUsedTQ <= 0)
@@ -544,8 +543,8 @@ namespace FenveNor.InstrumentModel.ApexModel
             bool replyOK = false;
             bool getLength = true;
             Array.Clear(buffer, 0, buffer.Length);
-            // 0x989680 ticks is one second.
-            long endTime = DateTime.Now.Ticks + 0x989680L;
+            // 10,000,000 ticks is one second.
+            long endTime = DateTime.Now.Ticks + 10000000L;
             while (DateTime.Now.Ticks < endTime)
             {
                 byte[] rbuf = this.port.ReadBinary();
@@ -553,7 +552,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                 {
                     // Chunks are clipped to the space left in the fixed 0x45-byte buffer. Any
                     // surplus bytes in a chunk are dropped.
-                    int copyLength = Math.Min((int) (buffer.Length - bufCount), rbuf.Length);
+                    int copyLength = Math.Min(buffer.Length - bufCount, rbuf.Length);
                     Array.Copy(rbuf, 0, buffer, bufCount, copyLength);
                     bufCount += copyLength;
                     if ((bufCount >= 3) && getLength)
@@ -595,7 +594,7 @@ namespace FenveNor.InstrumentModel.ApexModel
             string model = null;
             string reply;
             bool ackReply;
-            if ((this.SendCommand(GMODEL_COMMAND, true, out reply, out ackReply) && ackReply) && ((reply != null) && (reply.Length > 0)))
+            if (this.SendCommand(GMODEL_COMMAND, true, out reply, out ackReply) && ackReply && reply != null && reply.Length > 0)
             {
                 model = reply.Substring(0, reply.Length - 1);
             }
@@ -614,7 +613,7 @@ namespace FenveNor.InstrumentModel.ApexModel
         /// </summary>
         public override void WriteInfoToDrive()
         {
-            if (base.virtualFolder != null)
+            if (this.virtualFolder != null)
             {
                 int runIndex = 0;
                 foreach (SampleRecord sampleRecord in this.sampleRecords)
@@ -623,7 +622,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                     // The file name is the serial number plus the sample start time. Two samples
                     // with the same start second overwrite each other, because the writer does not
                     // append.
-                    string filePath = base.virtualFolder + Path.DirectorySeparatorChar + sampleRecord.BuildFilename(base.lastFoundSerialNumber) + SampleRecord.EXTENSION;
+                    string filePath = this.virtualFolder + Path.DirectorySeparatorChar + sampleRecord.BuildFilename(this.lastFoundSerialNumber) + SampleRecord.EXTENSION;
                     StreamWriter logWriter = null;
                     try
                     {
@@ -730,7 +729,7 @@ namespace FenveNor.InstrumentModel.ApexModel
         public const string GLSERIAL_COMMAND = "glserial\r";
         public const string GMODEL_COMMAND = "gmodel\r";
         public const string GDATA_COMMAND = "gdata(";
-        public const int MAX_PACKET_SIZE = 0x45;
+        public const int MAX_PACKET_SIZE = 69;
         public const byte SYNC_BYTE = 0x54;
         public const byte ACK_BYTE = 1;
         public const byte ACK_RESPONSE_BYTE = 2;
@@ -767,8 +766,8 @@ namespace FenveNor.InstrumentModel.ApexModel
         /// </summary>
         public Apex()
         {
-            base.instrumentName = FenveNor.Strings.SRApex.Apex;
-            base.activeInSearch = IniFile.ReadBool(IniFile.APEX, IniFile.ACTIVE_IN_SEARCH, false);
+            this.instrumentName = FenveNor.Strings.SRApex.Apex;
+            this.activeInSearch = IniFile.ReadBool(IniFile.APEX, IniFile.ACTIVE_IN_SEARCH, false);
             this.port.PortName = IniFile.ReadString(IniFile.APEX, IniFile.PORT, DEFAULT_PORT);
             this.port.UseUsbInterface = IniFile.ReadBool(IniFile.APEX, IniFile.USE_USB_INTERFACE, true);
             this.port.BaudRate = SerialPort.EBaudRate.BAUD_9600;
@@ -817,27 +816,27 @@ namespace FenveNor.InstrumentModel.ApexModel
         {
             public void Add(SampleRecord.EventRecord eventRecord)
             {
-                base.List.Add(eventRecord);
+                this.List.Add(eventRecord);
             }
 
             public void Remove(int index)
             {
-                if ((index < 0) || (index >= base.Count))
+                if ((index < 0) || (index >= this.Count))
                 {
                     throw new IndexOutOfRangeException();
                 }
-                base.List.RemoveAt(index);
+                this.List.RemoveAt(index);
             }
 
             public virtual SampleRecord.EventRecord this[int index]
             {
                 get
                 {
-                    if ((index < 0) || (index >= base.Count))
+                    if ((index < 0) || (index >= this.Count))
                     {
                         throw new IndexOutOfRangeException();
                     }
-                    return (SampleRecord.EventRecord) base.List[index];
+                    return (SampleRecord.EventRecord) this.List[index];
                 }
             }
         }
@@ -926,7 +925,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                     : new EventRecord.FlowRateClass();
                 this.volume = new VolumeClass(volumelMillisecondProductSum);
                 // With no pump-on time, the average would divide by zero, so it is left at 0.0.
-                this.averageTemperature = (this.pumpOnDuration.TotalMilliseconds > 0L) ? new EventRecord.TemperatureClass(temperatureMillisecondProductSum / ((double) this.pumpOnDuration.TotalMilliseconds))
+                this.averageTemperature = (this.pumpOnDuration.TotalMilliseconds > 0L) ? new EventRecord.TemperatureClass(temperatureMillisecondProductSum / this.pumpOnDuration.TotalMilliseconds)
                     : new EventRecord.TemperatureClass();
             }
 
@@ -978,13 +977,11 @@ namespace FenveNor.InstrumentModel.ApexModel
                 }
                 public VolumeClass(double value)
                 {
-                    this.volume = 0.0;
                     this.volume = Formatting.RoundToPointZeroOne(value);
                 }
 
                 public VolumeClass(VolumeClass value)
                 {
-                    this.volume = 0.0;
                     this.volume = value.volume;
                 }
 
@@ -1024,7 +1021,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                     {
                         int day = Convert.ToInt32(text.Substring(0, 2));
                         int month = Convert.ToInt32(text.Substring(3, 2));
-                        int year = Convert.ToInt32(text.Substring(6, 2)) + 0x7d0;
+                        int year = Convert.ToInt32(text.Substring(6, 2)) + 2000;
                         int hour = Convert.ToInt32(text.Substring(9, 2));
                         int minute = Convert.ToInt32(text.Substring(12, 2));
                         int second = Convert.ToInt32(text.Substring(15, 2));
@@ -1042,10 +1039,8 @@ namespace FenveNor.InstrumentModel.ApexModel
                 /// </summary>
                 public bool SetError(string value)
                 {
-                    bool validError = false;
                     this.eventError = new EventErrorClass(value);
-                    validError = this.eventError.Valid;
-                    return validError;
+                    return this.eventError.Valid;
                 }
 
                 /// <summary>
@@ -1118,8 +1113,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                         this.errorCode = EErrorCode.NO_ERROR;
                         try
                         {
-                            EErrorCode requestedCode = errorValue;
-                            switch (requestedCode)
+                            switch (errorValue)
                             {
                                 case EErrorCode.NO_ERROR:
                                     this.errorCode = EErrorCode.NO_ERROR;
@@ -1157,16 +1151,15 @@ namespace FenveNor.InstrumentModel.ApexModel
                         this.errorCode = EErrorCode.NO_ERROR;
                         try
                         {
-                            string str;
-                            if ((str = errorValue) != null)
+                            if (errorValue != null)
                             {
-                                if (!(str == NO_ERROR_STRING))
+                                if (errorValue != NO_ERROR_STRING)
                                 {
-                                    if (!(str == TEMPORARY_BLOCKAGE_ERROR_STRING))
+                                    if (errorValue != TEMPORARY_BLOCKAGE_ERROR_STRING)
                                     {
-                                        if (!(str == FATAL_BLOCKAGE_ERROR_STRING))
+                                        if (errorValue != FATAL_BLOCKAGE_ERROR_STRING)
                                         {
-                                            if (str == BATTERY_ERROR_STRING)
+                                            if (errorValue == BATTERY_ERROR_STRING)
                                             {
                                                 this.errorCode = EErrorCode.BATTERY_ERROR;
                                                 this.valid = true;
@@ -1266,13 +1259,11 @@ namespace FenveNor.InstrumentModel.ApexModel
 
                     public FlowRateClass(double value)
                     {
-                        this.flowRate = 0.0;
                         this.flowRate = Formatting.RoundToPointZeroOne(value);
                     }
 
                     public FlowRateClass(FlowRateClass value)
                     {
-                        this.flowRate = 0.0;
                         this.flowRate = value.flowRate;
                     }
 
@@ -1312,7 +1303,7 @@ namespace FenveNor.InstrumentModel.ApexModel
 
                     public ApexDateTime(ApexDateTime value)
                     {
-                        this.dateTime = (DateTime) value;
+                        this.dateTime = value;
                     }
 
                     /// <summary>
@@ -1320,7 +1311,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                     /// </summary>
                     public ApexDateTime AddMilliseconds(long ms)
                     {
-                        return new ApexDateTime(this.dateTime.AddMilliseconds((double) ms));
+                        return new ApexDateTime(this.dateTime.AddMilliseconds(ms));
                     }
 
                     public override string ToString()
@@ -1381,18 +1372,15 @@ namespace FenveNor.InstrumentModel.ApexModel
 
                     public override string ToString()
                     {
-                        string s = FenveNor.Strings.SRApex.SampleTypeUnknown;
                         switch (this.sampleType)
                         {
                             case ESampleType.NORMAL:
-                                s = FenveNor.Strings.SRApex.SampleTypeNormal;
-                                return s;
+                                return FenveNor.Strings.SRApex.SampleTypeNormal;
 
                             case ESampleType.TWA:
-                                s = FenveNor.Strings.SRApex.SampleTypeTWA;
-                                return s;
+                                return FenveNor.Strings.SRApex.SampleTypeTWA;
                         }
-                        return s;
+                        return FenveNor.Strings.SRApex.SampleTypeUnknown;
                     }
 
                     public static implicit operator ESampleType(SampleTypeClass value)
@@ -1432,13 +1420,11 @@ namespace FenveNor.InstrumentModel.ApexModel
 
                     public TemperatureClass(double value)
                     {
-                        this.temperature = 0.0;
                         this.temperature = Formatting.RoundToPointZeroOne(value);
                     }
 
                     public TemperatureClass(TemperatureClass value)
                     {
-                        this.temperature = 0.0;
                         this.temperature = value.temperature;
                     }
 
@@ -1462,27 +1448,27 @@ namespace FenveNor.InstrumentModel.ApexModel
         {
             public void Add(SampleRecord sampleRecord)
             {
-                base.List.Add(sampleRecord);
+                this.List.Add(sampleRecord);
             }
 
             public void Remove(int index)
             {
-                if ((index < 0) || (index >= base.Count))
+                if ((index < 0) || (index >= this.Count))
                 {
                     throw new IndexOutOfRangeException();
                 }
-                base.List.RemoveAt(index);
+                this.List.RemoveAt(index);
             }
 
             public virtual SampleRecord this[int index]
             {
                 get
                 {
-                    if ((index < 0) || (index >= base.Count))
+                    if ((index < 0) || (index >= this.Count))
                     {
                         throw new IndexOutOfRangeException();
                     }
-                    return (SampleRecord) base.List[index];
+                    return (SampleRecord) this.List[index];
                 }
             }
         }
