@@ -174,8 +174,7 @@ namespace FenveNor.HelpModel.AboutModel
                 if (!DesignMode)
                 {
                     // The -2 size has been creating a 'handle is not created' exception in design mode...
-                    int msg = m.Msg;
-                    switch (msg)
+                    switch (m.Msg)
                     {
                         // 0xf is WM_PAINT; resizing here re-applies the fill after any window or
                         // column change.

@@ -41,10 +41,10 @@ namespace FenveNor.InstrumentModel.Cel24xModel {
 
 		public const int MAX_PACKET_SIZE = 69;
 
-		public const byte SYNC_BYTE = (byte)0x54;
-		public const byte ACK_BYTE = (byte)0x01;
-		public const byte ACK_RESPONSE_BYTE = (byte)0x02;
-		public const byte NACK_RESPONSE_BYTE = (byte)0x03;
+		public const byte SYNC_BYTE = 0x54;
+		public const byte ACK_BYTE = 0x01;
+		public const byte ACK_RESPONSE_BYTE = 0x02;
+		public const byte NACK_RESPONSE_BYTE = 0x03;
 
 		public const char FILE_QUOTE_CHAR = '"';
 		public const char FILE_SEPERATOR_CHAR = ',';
@@ -459,9 +459,7 @@ namespace FenveNor.InstrumentModel.Cel24xModel {
                 if (recieveBytes != null) {
                     result = Conversion.ByteArrayToString(recieveBytes);
                     if (extract) {
-                        if (this.ExtractReplyText(result, out result)) {
-                            int length = result.Length;
-                        } else {
+                        if (!this.ExtractReplyText(result, out result)) {
                             // A malformed reply, or one whose sum does not match, is no reply.
                             result = null;
                         }

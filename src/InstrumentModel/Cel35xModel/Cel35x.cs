@@ -260,19 +260,19 @@ namespace FenveNor.InstrumentModel.Cel35xModel
             }
 
             // Take the variant code, get the appropriate model string, set the title string
-            switch ((byte)myHeaderRecord.variant)
+            switch (myHeaderRecord.variant)
             {
-                case (byte)CEL350HeaderRecord.EVariant.X_MODEL:
+                case CEL350HeaderRecord.EVariant.X_MODEL:
                     {
                         model = X_MODEL_STRING;
                         break;
                     }
-                case (byte)CEL350HeaderRecord.EVariant.STANDARD:
+                case CEL350HeaderRecord.EVariant.STANDARD:
                     {
                         model = STD_MODEL_STRING;
                         break;
                     }
-                case (byte)CEL350HeaderRecord.EVariant.PLUS:
+                case CEL350HeaderRecord.EVariant.PLUS:
                     {
                         model = PLUS_MODEL_STRING;
                         break;
@@ -982,7 +982,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
             }
 
             // CRC data
-            ushort cs_c = CalcCheckSum(data, (int)(data.Length - 2));
+            ushort cs_c = CalcCheckSum(data, data.Length - 2);
 
             ushort cs_r;
             // The checksum is the last two bytes of either frame, low byte first, and covers
@@ -1927,8 +1927,8 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                     variant = (EVariant)data[2];
                     // Fields are copied straight from fixed byte offsets of the 128-byte header.
                     // The IS state sits far out at byte 88.
-                    firmwareVersion = (int)data[3];
-                    firmwareIssue = (int)data[4];
+                    firmwareVersion = data[3];
+                    firmwareIssue = data[4];
                     isState = (EISState)data[88];
 
                     // Language - error if outside bounds
@@ -1940,13 +1940,13 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                     }
 
                     // Memory and sizes - convert to full lengths from multiples of 16K
-                    memoryOne = (int)data[6] * 16384;
+                    memoryOne = data[6] * 16384;
                     // Memory sizes are stored as counts of 16 KB units. A stored 2 gives 32768
                     // bytes.
-                    memoryTwo = (int)data[7] * 16384;
+                    memoryTwo = data[7] * 16384;
 
                     // Values returned are multiples of 2
-                    totalUserMemory = (int)(data[8] + data[9] * 256) * 2;
+                    totalUserMemory = (data[8] + data[9] * 256) * 2;
 
                     // Serial number - convert from ASCII to integer
                     byte[] bcdTemp = new byte[(int)ESize.SERIAL_NUMBER];
@@ -1978,10 +1978,10 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                     }
 
                     // Convert the time to seconds.tenths and return string
-                    autoCal = (double)((data[42] + (data[43] * 256)) * 0.1);
+                    autoCal = (data[42] + (data[43] * 256)) * 0.1;
 
                     // LCD contrast
-                    contrast = (data[44]);
+                    contrast = data[44];
 
                     // Convert the alarm mode - give up if something invalid
                     alarmMode = ByteToAlarmMode(data[45]);
@@ -2004,20 +2004,20 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                     // All three flags come from the same status byte 58.
                     batteryLow = (data[58] & (int)EFlag.BATTERY_LOW) == (int)EFlag.BATTERY_LOW;
                     inRun = (data[58] & (int)EFlag.IN_RUN) == (int)EFlag.IN_RUN;
-                    currentScreen = (int)data[59];
+                    currentScreen = data[59];
 
                     // Volatages are multiples of 0.01
-                    voltageMain3p3 = (double)((data[60] + (data[61] * 256)) * 0.01);
-                    voltageAnalogue3p3 = (double)((data[62] + (data[63] * 256)) * 0.01);
+                    voltageMain3p3 = (data[60] + (data[61] * 256)) * 0.01;
+                    voltageAnalogue3p3 = (data[62] + (data[63] * 256)) * 0.01;
 
                     // Multiples of 3.125E-3 dB
-                    lastCal = (double)((data[64] + (data[65] * 256)) * 0.003125);
+                    lastCal = (data[64] + (data[65] * 256)) * 0.003125;
 
                     // The pot setting presented as a decibel in 5E-2 increments.
-                    lastCalPot = (double)((sbyte)data[66] * 0.05);
+                    lastCalPot = (sbyte)data[66] * 0.05;
 
                     // The raw count value of the pot setting
-                    lastCalPotSetting = (int)data[67];
+                    lastCalPotSetting = data[67];
 
                     // Pop out the last cal time, using the last cal level as a last cal status flag
                     byte[] timeBuffer = new byte[(int)ECommsSize.DATE_TIME];
@@ -2035,13 +2035,13 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                     }
 
                     // Remember this is stored as an increments of 2
-                    freeUserMemory = (int)(data[74] + (data[75] * 256)) * 2;
+                    freeUserMemory = (data[74] + (data[75] * 256)) * 2;
 
                     // The number of saved runs
-                    runsSaved = (int)(data[76] + (data[77] * 256));
+                    runsSaved = data[76] + (data[77] * 256);
 
                     // Minutes of battery operation left
-                    batteryMinutesLeft = (int)(data[78] + (data[79] * 256));
+                    batteryMinutesLeft = data[78] + (data[79] * 256);
 
                     // Volatage of the battery 
                     voltageBattery = ((data[80] + (data[81] * 256)) * 0.01);
@@ -2216,9 +2216,9 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                 {
                     // The three counts are 16-bit little-endian words at bytes 0 to 5, and bytes 6
                     // and 7 are not read. A count can be 0 to 65535.
-                    count135dB = (Int32)data[0] + (Int32)(data[1] << 8);
-                    count137dB = (Int32)data[2] + (Int32)(data[3] << 8);
-                    count140dB = (Int32)data[4] + (Int32)(data[5] << 8);
+                    count135dB = data[0] + (data[1] << 8);
+                    count137dB = data[2] + (data[3] << 8);
+                    count140dB = data[4] + (data[5] << 8);
                 }
                 catch
                 {
@@ -2523,7 +2523,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                     calAfterPotDB =
                         Formatting.RoundToPointZeroOne(
                             (sbyte)data[(int)ECumulativeOffset.FIRST_CAL_AFTER + 2] * 0.05);
-                    calAfterPot = (int)data[(int)ECumulativeOffset.FIRST_CAL_AFTER + 3];
+                    calAfterPot = data[(int)ECumulativeOffset.FIRST_CAL_AFTER + 3];
 
                     // No calibration level means no calibration date
                     if (calAfterSPL == 0)
@@ -2549,7 +2549,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                                                        0.003125);
                     calBeforePotDB =
                         Formatting.RoundToPointZeroOne((sbyte)data[cal2Offset + 2] * 0.05);
-                    calBeforePot = (int)data[cal2Offset + 3];
+                    calBeforePot = data[cal2Offset + 3];
 
                     // No calibration level means no calibration date
                     if (calBeforeSPL == 0)
