@@ -1149,19 +1149,19 @@ namespace FenveNor
 		private delegate string CreateVirtualFolderDelegate();
 		public string CreateVirtualFolder()
 		{
-			string driveLetter = null;
+			string virtualFolder = null;
 
 			if (InvokeRequired == false)
 			{
-				driveLetter = VirtualDrive.CreateVirtualFolder();
+				virtualFolder = VirtualDrive.CreateVirtualFolder();
 			}
 			else
 			{
-				CreateVirtualFolderDelegate createDriveDelegate = new CreateVirtualFolderDelegate(this.CreateVirtualFolder);
-				driveLetter = (string) Invoke(createDriveDelegate);
+				CreateVirtualFolderDelegate createVirtualFolderDelegate = new CreateVirtualFolderDelegate(this.CreateVirtualFolder);
+				virtualFolder = (string) Invoke(createVirtualFolderDelegate);
 			}
 
-			return driveLetter;
+			return virtualFolder;
 		}
 
 		// ----------------------------------------------------------------------------------------------------

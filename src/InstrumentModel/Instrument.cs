@@ -172,7 +172,7 @@ namespace FenveNor.InstrumentModel
 
         #region Serial Number Tracking
         /// <summary>
-        /// SerialDriveTable for SearchForInstrument until explicit over-ride required
+        /// Default for SearchForInstrument until explicit over-ride required
         /// </summary>
         virtual protected EDetection SearchForInstrument()
         {
@@ -189,7 +189,7 @@ namespace FenveNor.InstrumentModel
         }
 
         /// <summary>
-        /// SerialDriveTable for SimpleDownloadInstrument until explicit over-ride required
+        /// Default for DownloadInstrument until explicit over-ride required
         /// </summary>
         virtual protected EDownloadResult DownloadInstrument()
         {

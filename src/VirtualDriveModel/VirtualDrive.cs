@@ -136,9 +136,9 @@ namespace FenveNor.VirtualDriveModel
     public static bool Shutdown()
       {
       // Delete all virtual drives that we know about
-      for (int driveCount = 0; driveCount < driveLetters.Length; driveCount++)
+      for (int driveIndex = 0; driveIndex < driveLetters.Length; driveIndex++)
         {
-        char driveLetter = driveLetters[driveCount];
+        char driveLetter = driveLetters[driveIndex];
 
         if (driveLetter != UNUSED_DRIVE_LETTER)
           DestroyVirtualDrive(driveLetter);
@@ -154,12 +154,12 @@ namespace FenveNor.VirtualDriveModel
     private static void ClearDown()
       {
       // Clear all the virtual drive letters
-      for (int driveCount = 0; driveCount < driveLetters.Length; driveCount++)
-        driveLetters[driveCount] = UNUSED_DRIVE_LETTER;
+      for (int driveIndex = 0; driveIndex < driveLetters.Length; driveIndex++)
+        driveLetters[driveIndex] = UNUSED_DRIVE_LETTER;
 
       // And the drive paths
-      for (int driveCount = 0; driveCount < drivePaths.Length; driveCount++)
-        drivePaths[driveCount] = String.Empty;
+      for (int driveIndex = 0; driveIndex < drivePaths.Length; driveIndex++)
+        drivePaths[driveIndex] = String.Empty;
       }
     #endregion
 
@@ -293,12 +293,12 @@ namespace FenveNor.VirtualDriveModel
 
     /// <summary>
     /// Unmaps the letter and deletes its folder, asking Retry or Cancel after each failure. Returns
-    /// true only when the folder is deleted and the slot is cleared. Setting retry to true ends the
-    /// loop.
+    /// true only when the folder is deleted and the slot is cleared. Setting cancelled to true ends
+    /// the loop.
     /// </summary>
     public static bool DestroyVirtualDrive(char driveLetter)
       {
-      bool retry = false;
+      bool cancelled = false;
       bool successful = false;
       bool success = true;
 
@@ -307,7 +307,7 @@ namespace FenveNor.VirtualDriveModel
       // prompt appears.
       string virtualPath = drivePaths[DriveLetterToIndex(driveLetter)];
 
-      while (retry == false)
+      while (cancelled == false)
         {
         // If the drive root is already gone, unmapping is skipped and only the folder is deleted.
         if (Directory.Exists(driveName + System.IO.Path.DirectorySeparatorChar))
@@ -315,7 +315,7 @@ namespace FenveNor.VirtualDriveModel
           if (DefineDosDevice(DDD_REMOVE_DEFINITION, driveName, virtualPath) == false)
             if (MainForm.Instance.ApplicationMessageBox(Strings.SRVirtualDrive.UnableToReleaseVirtualDrive, Application.ProductName, MessageBoxButtons.RetryCancel, MessageBoxIcon.Error) == DialogResult.Cancel)
               {
-              retry = true;
+              cancelled = true;
               // Cancel ends the loop and leaves the slot recorded, so Shutdown will try this
               // letter again.
               success = false;
@@ -345,7 +345,7 @@ namespace FenveNor.VirtualDriveModel
           else
             {
             if (MainForm.Instance.ApplicationMessageBox(Strings.SRVirtualDrive.UnableToDeleteTempFolder, Application.ProductName, MessageBoxButtons.RetryCancel, MessageBoxIcon.Error) == DialogResult.Cancel)
-              retry = true;
+              cancelled = true;
             }
           }
         }

@@ -630,25 +630,26 @@ namespace FenveNor.InstrumentModel.ApexModel
                         logWriter.WriteLine(FILE_HEADER);
                         WriteQuotedStrings(ref logWriter, FILE_VERSION, VersionClass.SHORT_VERSION_NUMBER);
                         sampleRecord.WriteInfoToFile(ref logWriter);
-                        int x = 1;
-                        // Progress is updated about 100 times per file. With 450 events, y = 4, so
-                        // every 4th event triggers an update. Below 100 events, y is forced to 1
+                        int eventNumber = 1;
+                        // Progress is updated about 100 times per file. With 450 events,
+                        // progressUpdateMod = 4, so every 4th event triggers an update. Below 100
+                        // events, progressUpdateMod is forced to 1
                         // to avoid dividing by zero.
-                        int y = sampleRecord.events.Count / 100;
-                        if (y == 0)
+                        int progressUpdateMod = sampleRecord.events.Count / 100;
+                        if (progressUpdateMod == 0)
                         {
-                            y = 1;
+                            progressUpdateMod = 1;
                         }
                         MainForm.Instance.UpdateStatus(0, sampleRecord.events.Count, 0);
                         foreach (SampleRecord.EventRecord eventRecord in sampleRecord.events)
                         {
-                            if ((x % y) == 0)
+                            if ((eventNumber % progressUpdateMod) == 0)
                             {
-                                MainForm.Instance.UpdateStatus(x);
+                                MainForm.Instance.UpdateStatus(eventNumber);
                             }
                             // Event numbers in the file start at 1 and use the same counter as the
                             // progress check.
-                            eventRecord.WriteInfoToFile(ref logWriter, x++);
+                            eventRecord.WriteInfoToFile(ref logWriter, eventNumber++);
                         }
                         MainForm.Instance.UpdateStatus(sampleRecord.events.Count);
                         logWriter.Flush();
@@ -684,34 +685,34 @@ namespace FenveNor.InstrumentModel.ApexModel
         {
             get
             {
-                ApexOptionTab t = new ApexOptionTab(this) {
+                ApexOptionTab tab = new ApexOptionTab(this) {
                     ActiveInSearch = this.activeInSearch
                 };
                 string[] systemPorts = this.port.SystemPorts;
-                t.Ports = systemPorts;
+                tab.Ports = systemPorts;
                 if (this.port.UseUsbInterface)
                 {
-                    t.PortIndex = 0;
-                    return t;
+                    tab.PortIndex = 0;
+                    return tab;
                 }
-                t.PortString = this.port.PortName;
-                return t;
+                tab.PortString = this.port.PortName;
+                return tab;
             }
             set
             {
                 if (value != null)
                 {
                     this.activeInSearch = ((ApexOptionTab) value).ActiveInSearch;
-                    int tmpPort_Index = ((ApexOptionTab) value).PortIndex;
-                    string tmpPort_String = ((ApexOptionTab) value).PortString;
-                    if (tmpPort_Index == 0)
+                    int portIndex = ((ApexOptionTab) value).PortIndex;
+                    string portString = ((ApexOptionTab) value).PortString;
+                    if (portIndex == 0)
                     {
                         this.port.UseUsbInterface = true;
                     }
                     else
                     {
                         this.port.UseUsbInterface = false;
-                        this.port.PortName = tmpPort_String;
+                        this.port.PortName = portString;
                     }
                     // The settings are saved straight away under the "apex" section with the same
                     // keys the constructor reads. The port name is saved even when USB is chosen.
@@ -896,7 +897,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                 long fullDurationMilliSeconds = 0;
                 long pumpOnDurationMilliSeconds = 0;
                 double temperatureMillisecondProductSum = 0;
-                double volumelMillisecondProductSum = 0;
+                double volumeMillisecondProductSum = 0;
                 foreach (EventRecord eventRecord in this.events)
                 {
                     long tmpPumpOnMilliSeconds = eventRecord.pumpOnDuration.TotalMilliseconds;
@@ -904,7 +905,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                     pumpOnDurationMilliSeconds += tmpPumpOnMilliSeconds;
                     // Flow per minute × pump-on ms / 60000 is the flow × minutes run. A flow of
                     // 2.00 over 1,800,000 ms (30 min) adds 60.0.
-                    volumelMillisecondProductSum += (eventRecord.flowRate / 60000.0) * tmpPumpOnMilliSeconds;
+                    volumeMillisecondProductSum += (eventRecord.flowRate / 60000.0) * tmpPumpOnMilliSeconds;
                     // The temperature is weighted by pump-on time. 20.0 for 1 h and 25.0 for 3 h
                     // average to 23.75 below.
                     temperatureMillisecondProductSum += eventRecord.temperature * tmpPumpOnMilliSeconds;
@@ -923,7 +924,7 @@ namespace FenveNor.InstrumentModel.ApexModel
                 this.pumpOnDuration = new LongHourTimeSpan(pumpOnDurationMilliSeconds);
                 this.flowRate = (this.events.Count > 0) ? new EventRecord.FlowRateClass(this.events[0].flowRate)
                     : new EventRecord.FlowRateClass();
-                this.volume = new VolumeClass(volumelMillisecondProductSum);
+                this.volume = new VolumeClass(volumeMillisecondProductSum);
                 // With no pump-on time, the average would divide by zero, so it is left at 0.0.
                 this.averageTemperature = (this.pumpOnDuration.TotalMilliseconds > 0L) ? new EventRecord.TemperatureClass(temperatureMillisecondProductSum / this.pumpOnDuration.TotalMilliseconds)
                     : new EventRecord.TemperatureClass();
@@ -1411,10 +1412,10 @@ namespace FenveNor.InstrumentModel.ApexModel
                     public TemperatureClass(string value)
                     {
                         this.temperature = 0.0;
-                        double toFixed = 0.0;
-                        if (double.TryParse(value, out toFixed))
+                        double tmpDouble = 0.0;
+                        if (double.TryParse(value, out tmpDouble))
                         {
-                            this.temperature = Formatting.RoundToPointZeroOne(toFixed);
+                            this.temperature = Formatting.RoundToPointZeroOne(tmpDouble);
                         }
                     }
 

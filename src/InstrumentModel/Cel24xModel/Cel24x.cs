@@ -271,8 +271,8 @@ namespace FenveNor.InstrumentModel.Cel24xModel {
                         RunRecord runRecord = new RunRecord();
 						// Estimate of lines after profile lines are split; for example 20 lines
 						// give (20-16)*3+16 = 28.
-						int maxBytes = (((numLines - NON_PROFILE_TEXT_LINES) * PROFILE_POINTS_PER_LINE) + NON_PROFILE_TEXT_LINES);
-						if (maxBytes < NON_PROFILE_TEXT_LINES) maxBytes = NON_PROFILE_TEXT_LINES; // if profile is zero lengh
+						int maxLines = (((numLines - NON_PROFILE_TEXT_LINES) * PROFILE_POINTS_PER_LINE) + NON_PROFILE_TEXT_LINES);
+						if (maxLines < NON_PROFILE_TEXT_LINES) maxLines = NON_PROFILE_TEXT_LINES; // if profile is zero lengh
 						bool needsStart = true;
 						bool needsInterval = true;
 						bool isProfile = false;
@@ -307,10 +307,10 @@ namespace FenveNor.InstrumentModel.Cel24xModel {
 							// Start time and interval are taken from the first matching lines and
 							// are needed before profile counts can become timestamps.
 							if (needsStart | needsInterval) {
-								string[] lines = response.Split(',');
-								if (lines.Length >= 2) {
-									string name = Conversion.UnQuoteString(lines[0]);
-									string value = Conversion.UnQuoteString(lines[1]);
+								string[] fields = response.Split(',');
+								if (fields.Length >= 2) {
+									string name = Conversion.UnQuoteString(fields[0]);
+									string value = Conversion.UnQuoteString(fields[1]);
 									if (name == "Start") {
 										DateTime time;
 										if (DateTime.TryParse(value, out time)) {
@@ -328,11 +328,11 @@ namespace FenveNor.InstrumentModel.Cel24xModel {
 								}
 							}
 							// One reply may join several records with '&'.
-							string[] lines2 = response.Split('&');
-							foreach (string line in lines2) {
+							string[] records = response.Split('&');
+							foreach (string line in records) {
 								if (lineIsProfile) {
-									string[] lines3 = line.Split(',');
-									string countStr = Conversion.UnQuoteString(lines3[0]);
+									string[] recordFields = line.Split(',');
+									string countStr = Conversion.UnQuoteString(recordFields[0]);
 									int count;
 									// Profile records whose first field is not a number are
 									// dropped.
@@ -340,11 +340,11 @@ namespace FenveNor.InstrumentModel.Cel24xModel {
 										// Turns a profile count into a timestamp: start + count *
 										// interval seconds, so count 5 at interval 2 is start + 10
 										// s.
-										string newLines = Conversion.QuoteString(runRecord.startTime.AddSeconds(count * runRecord.interval).ToString(DEFAULT_DATE_TIME_FORMAT));
+										string newLine = Conversion.QuoteString(runRecord.startTime.AddSeconds(count * runRecord.interval).ToString(DEFAULT_DATE_TIME_FORMAT));
 										// The count is replaced and the other fields are kept as
 										// they are.
-										newLines += ',' + string.Join(",", lines3, 1, lines3.Length - 1);
-										runRecord.WriteLineToTempFile(newLines);
+										newLine += ',' + string.Join(",", recordFields, 1, recordFields.Length - 1);
+										runRecord.WriteLineToTempFile(newLine);
 										lineCount++;
 									}
 								} else {

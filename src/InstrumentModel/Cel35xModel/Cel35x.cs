@@ -383,7 +383,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
 
                             // Try this instrument command a maximum of 10 times.
                             ok = false;
-                            for (int blockNumber = 0; blockNumber < 10; blockNumber++)
+                            for (int attempt = 0; attempt < 10; attempt++)
                             {
                                 // Explicitly try to send
                                 if (port.WriteBinary(myCommand))
@@ -411,7 +411,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                                     ok = false;
                                     break;
                                 }
-                            } // for blockNumber ...
+                            } // for attempt ...
 
                             // Is the instrument behaving? If not then get out of here
                             if (!ok)
@@ -461,7 +461,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
 
                             // Try this instrument command a maximum of 10 times.
                             pkDownloadOK = false;
-                            for (int blockNumber = 0; blockNumber < 10; blockNumber++)
+                            for (int attempt = 0; attempt < 10; attempt++)
                             {
                                 // Explicitly try to send
                                 if (port.WriteBinary(myCommandPk))
@@ -484,7 +484,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                                     }
 
                                     // Trap a special case where the instrument does not support peak counts.
-                                    if (blockPk == 0 & blockNumber == 0 && myError == ReceiveError.ERROR_BYTE)
+                                    if (blockPk == 0 & attempt == 0 && myError == ReceiveError.ERROR_BYTE)
                                     {
                                         // Do not treat this as an error condition. Simply do not return peak count data.
                                         pkDownloadOK = false;
@@ -496,7 +496,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                                     pkDownloadOK = false;
                                     break;
                                 }
-                            } // for blockNumber ...
+                            } // for attempt ...
 
                             // Is the instrument behaving? If not then get out of here
                             if (!pkDownloadOK)
@@ -556,7 +556,7 @@ namespace FenveNor.InstrumentModel.Cel35xModel
                     return EDownloadResult.INSTRUMENT_CHANGED;
                 }
 
-                // Convert the data into CRecord class format
+                // Convert the data into SampleRecord class format
                 ok = this.ConvertDataToRuns(ref runData, ref pkData, ref myHeader);
 
                 // Was the conversion good?
