@@ -16,7 +16,7 @@ namespace FenveNor.ResourceModel
       }
 
     static ResourceManager stringResources;
-    static Assembly ass;
+    static Assembly assembly;
 
     public static void Initialise()
       {
@@ -44,12 +44,12 @@ namespace FenveNor.ResourceModel
       // Both resource lookups build names from Application.ProductName, so it must match the
       // assembly name and the default namespace.
       stringResources = new ResourceManager(Application.ProductName + ".Resources.Strings", Assembly.GetExecutingAssembly());
-      ass = System.Reflection.Assembly.Load(Application.ProductName);
+      assembly = System.Reflection.Assembly.Load(Application.ProductName);
       }
 
     /// <summary>
-    /// Returns null for a null path, a missing resource or unreadable data. Before Initialise, ass
-    /// is null, and the exception that follows is caught and also gives null.
+    /// Returns null for a null path, a missing resource or unreadable data. Before Initialise,
+    /// assembly is null, and the exception that follows is caught and also gives null.
     /// </summary>
     public static Bitmap GetBitmap(String path)
       {
@@ -62,7 +62,7 @@ namespace FenveNor.ResourceModel
       try
         {
         // For example, "Images.Open.png" resolves to "<ProductName>.Images.Open.png".
-        st = ass.GetManifestResourceStream(Application.ProductName + "." + path);
+        st = assembly.GetManifestResourceStream(Application.ProductName + "." + path);
 
         if (st != null)
           bm = (Bitmap)Bitmap.FromStream(st);
@@ -85,7 +85,7 @@ namespace FenveNor.ResourceModel
 
       try
         {
-        st = ass.GetManifestResourceStream(Application.ProductName + "." + path);
+        st = assembly.GetManifestResourceStream(Application.ProductName + "." + path);
 
         if (st != null)
           cr = new Cursor(st);
@@ -108,7 +108,7 @@ namespace FenveNor.ResourceModel
 
       try
         {
-        st = ass.GetManifestResourceStream(Application.ProductName + "." + path);
+        st = assembly.GetManifestResourceStream(Application.ProductName + "." + path);
 
         if (st != null)
           ic = new Icon(st);
