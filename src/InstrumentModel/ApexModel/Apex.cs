@@ -122,15 +122,15 @@ namespace FenveNor.InstrumentModel.ApexModel
                 this.lastStartSerialNumber = serialNumber;
                 // The same index is tried as one, two and then three digits, stopping at the first
                 // width that is acknowledged. The loop below does the same for every block.
-                command = "gdata(0)\r";
+                command = GDATA_COMMAND + "0" + COMMAND_TERMINATION;
                 sendOK = this.SendCommand(command, true, out reply, out ackReply);
                 if (!sendOK || !ackReply)
                 {
-                    command = "gdata(00)\r";
+                    command = GDATA_COMMAND + "00" + COMMAND_TERMINATION;
                     sendOK = this.SendCommand(command, true, out reply, out ackReply);
                     if (!sendOK || !ackReply)
                     {
-                        command = "gdata(000)\r";
+                        command = GDATA_COMMAND + "000" + COMMAND_TERMINATION;
                         sendOK = this.SendCommand(command, true, out reply, out ackReply);
                     }
                 }
