@@ -241,11 +241,14 @@ int WaitForSingleObject(int event, int milliseconds)
 		struct pollfd poller = { request->fd, POLLIN, 0 };
 		ssize_t count;
 		long left;
+		int ready;
 
 		clock_gettime(CLOCK_MONOTONIC, &now);
 		left = deadline - (now.tv_sec * 1000 + now.tv_nsec / 1000000);
-		if (left <= 0 || poll(&poller, 1, left) == 0)
+		if (left <= 0 || (ready = poll(&poller, 1, left)) == 0)
 			return WAIT_TIMEOUT;
+		if (ready < 0 && errno == EINTR)
+			continue;
 		count = read(request->fd, request->buffer + request->done, request->length - request->done);
 		if (count <= 0) {
 			request->used = 0;
